@@ -1,0 +1,107 @@
+using System;
+
+using _3S.CoDeSys.Core.Commands;
+using _3S.CoDeSys.Core.Components;
+using _3S.CoDeSys.DeviceObject;
+using _3S.CoDeSys.Core;
+
+namespace Galvitec.DeviceManager
+{
+    /// <summary>
+    /// Insert device is blocked only on sub-devices. On the bus node itself the original insert
+    /// command applies unchanged.
+    /// </summary>
+    [TypeGuid("{E9B7C194-0E0C-4101-8164-A5909D991906}")]
+    public class CustomizedInsertDeviceCommand : AbstractCustomizedDeviceCommand
+    {
+        #region ICustomizedStandardCommand Members
+
+        public override Guid OriginalCommandGuid
+        {
+            get
+            {
+                return Constants.GUID_INSERTDEVICECOMMAND;
+            }
+        }
+
+        public override string[] CreateBatchArguments(bool bInvokedByContextMenu, _3S.CoDeSys.Core.Commands.IStandardCommand originalCommand)
+        {
+            IDeviceObject projectBus, deviceObject, box, terminal;
+            if (null != APEnvironment.Engine.Projects.PrimaryProject &&
+                null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
+                ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle,
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out projectBus, out deviceObject, out box, out terminal))
+            {
+                // Opposite of the add-device test: empty arguments when any sub-device output is
+                // set.
+                if (null != deviceObject || null != box || null != terminal)
+                {
+                    return new string[0];
+                }
+            }
+            IStandardCommand2 command2 = originalCommand as IStandardCommand2;
+            if (null != command2)
+            {
+                return command2.CreateBatchArguments(bInvokedByContextMenu);
+            }
+            return originalCommand.CreateBatchArguments();
+        }
+
+        public override void ExecuteBatch(string[] arguments, _3S.CoDeSys.Core.Commands.ICommand originalCommand)
+        {
+            IDeviceObject projectBus, deviceObject, box, terminal;
+            if (null != APEnvironment.Engine.Projects.PrimaryProject &&
+                null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
+                ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle,
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out projectBus, out deviceObject, out box, out terminal))
+            {
+                // Returns without running the command when the selection is a sub-device, whatever
+                // the arguments contain.
+                if (null != deviceObject || null != box || null != terminal)
+                {
+                    return;
+                }
+            }
+            originalCommand.ExecuteBatch(arguments);
+        }
+
+        public override bool GetEnabled(_3S.CoDeSys.Core.Commands.ICommand originalCommand)
+        {
+            IDeviceObject bus1, bus2, stacker, connector;
+            if (null != APEnvironment.Engine.Projects.PrimaryProject &&
+                null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
+                ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle,
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out bus1, out bus2, out stacker, out connector))
+            {
+                // On the bus node all three are null, so control reaches the original's state.
+                if (null != bus2 || null != stacker || null != connector)
+                {
+                    return false;
+                }
+            }
+            return originalCommand.Enabled;
+        }
+
+        public override bool IsVisible(bool bContextMenu, _3S.CoDeSys.Core.Commands.ICommand originalCommand)
+        {
+            IDeviceObject bus1, bus2, stacker, connector;
+            if (null != APEnvironment.Engine.Projects.PrimaryProject &&
+                null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
+                ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle,
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out bus1, out bus2, out stacker, out connector))
+            {
+                if (null != bus2 || null != stacker || null != connector)
+                {
+                    return false;
+                }
+            }
+            return originalCommand.IsVisible(bContextMenu);
+        }
+
+        #endregion
+    }
+}
