@@ -53,6 +53,8 @@ namespace Galvitec.DeviceManager
 		
 		public static IMessageStorage MessageStorage => s_bag.Value.MessageStorageProvider.Value;
 
+		public static ILoginOptionsAccessor LoginOptionsAccessor => s_bag.Value.LoginOptionsAccessorProvider.Value;
+
 		/// <summary>
 		/// Every call creates a new factory, unlike the shared services above.
 		/// </summary>

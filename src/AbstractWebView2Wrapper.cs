@@ -61,6 +61,11 @@ namespace Galvitec.DeviceManager
 
         private readonly System.Windows.Forms.Timer _timer;
 
+        /// <summary>
+        /// Raised with "IsInitialized" once ShowDeviceManager has initialized the tool.
+        /// </summary>
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+
         protected abstract IDeviceManagerErrorPage ErrorPage { get; }
         protected abstract string GetDeviceIdForShow();
         protected abstract string GetDeviceName();
@@ -624,6 +629,7 @@ namespace Galvitec.DeviceManager
                 // self-caused.
                 _isInitialized = true;
                 _inSetProject = false;
+                PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs("IsInitialized"));
             }
         }
 

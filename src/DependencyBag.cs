@@ -53,6 +53,9 @@ namespace Galvitec.DeviceManager
 		
 		[InjectSingleInstance(Shared = true)]
 		public ISharedSingleInstanceProvider<IMessageStorage> MessageStorageProvider { get; private set; }
+
+		[InjectSingleInstance(Shared = true)]
+		public ISharedSingleInstanceProvider<ILoginOptionsAccessor> LoginOptionsAccessorProvider { get; private set; }
 		
 		/// <summary>
 		/// Not shared. Each Create call on this provider returns a new object factory.

@@ -35,6 +35,36 @@ namespace Galvitec.DeviceManager
 		#region SystemBus Methods
 
 		/// <summary>
+		/// Handles adding of the system bus device object.
+		/// </summary>
+		/// <param name="systemBusDevice">The system bus device object being added.</param>
+		/// <param name="e2">The event argument.</param>
+		/// <param name="pastingObjects">The list of pasting objects.</param>
+		public static void HandleSystemBusDeviceAdding(IDeviceObject systemBusDevice, ObjectAddingEventArgs2 e2, ArrayList pastingObjects)
+		{
+			// Only one system bus is allowed below a controller.
+			if (ObjectsHelper.GetChildSystemBusDevice(e2.ProjectHandle, e2.ParentObjectGuid) != null)
+			{
+				e2.Cancel(new InvalidOperationException(Properties.Resources.ErrorAddSystemBusDeviceMax1));
+				return;
+			}
+
+			// A pasted or dropped system bus brings its modules along; their adding handlers leave
+			// them to the tree until the compound action ends.
+			if (e2.PastedObject != null)
+			{
+				if (APEnvironment.DevicesChangeHandler.InDragDropCompoundAction)
+				{
+					APEnvironment.DevicesChangeHandler.InDragDropSystemBusCompoundAction = true;
+				}
+				else
+				{
+					APEnvironment.DevicesChangeHandler.InPasteSystemBusCompoundAction = true;
+				}
+			}
+		}
+
+		/// <summary>
 		/// Handles creation or pasting of the system bus device object.
 		/// </summary>
 		/// <param name="systemBusDevice">The system bus device object.</param>
@@ -186,6 +216,47 @@ namespace Galvitec.DeviceManager
 			}
 
 			managerWrapper.PasteSystemBusModule(setupEntry, pasteBeforeDeviceName, newObjects);
+		}
+
+		/// <summary>
+		/// Handles adding of the module device object.
+		/// </summary>
+		/// <param name="systemBusDevice">The system bus device object.</param>
+		/// <param name="moduleDevice">The module device object being added.</param>
+		/// <param name="e2">The event argument.</param>
+		/// <param name="pastingObjects">The list of pasting objects.</param>
+		public static void HandleModuleDeviceAdding(IDeviceObject systemBusDevice, IDeviceObject moduleDevice, ObjectAddingEventArgs2 e2, ArrayList pastingObjects)
+		{
+			// Drag and drop and whole-bus pastes are handled elsewhere, so nothing is done here
+			// for them.
+			if (APEnvironment.DevicesChangeHandler.InDragDropCompoundAction || APEnvironment.DevicesChangeHandler.InPasteSystemBusCompoundAction)
+			{
+				return;
+			}
+
+			bool isModuleDevice = ModuleDataHelper.GetSetupEntry(moduleDevice, out var setupEntry);
+
+			// If 'e2' has no 'PastedObject' the device is not pasted
+			if (e2.PastedObject == null)
+			{
+				// Stop adding not supported modules
+				if (!isModuleDevice)
+				{
+					e2.Cancel(new SilentOperationCancelledException(new DeviceManagerException("")));
+				}
+
+				return;
+			}
+
+			// A pasted module is recreated through the view when it has a setup entry; otherwise
+			// it is cancelled in the tree.
+			if (isModuleDevice && !string.IsNullOrWhiteSpace(setupEntry))
+			{
+				PasteModuleDevice(systemBusDevice, e2, pastingObjects, setupEntry);
+				return;
+			}
+
+			e2.Cancel(new SilentOperationCancelledException(new DeviceManagerException("")));
 		}
 
 		/// <summary>

@@ -4,9 +4,6 @@ using _3S.CoDeSys.Core.Components;
 using _3S.CoDeSys.DeviceEditor;
 
 using Newtonsoft.Json;
-using Galvitec.DeviceManager.Connectors;
-using Galvitec.DeviceManager.Connectors.IOLink;
-using Galvitec.DeviceManager.Connectors.IOLink.Net;
 
 namespace Galvitec.DeviceManager
 {

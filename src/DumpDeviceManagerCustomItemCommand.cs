@@ -11,7 +11,7 @@ namespace Galvitec.DeviceManager
 		/// <summary>
 		/// Batch words used to call this command from a script.
 		/// </summary>
-		private static readonly string[] BATCH_COMMAND = new string[2] { "devicemanagertest", "dumpdevice" };
+		private static readonly string[] BATCH_COMMAND = new string[2] { "devicemanagertest", "dumpcustomitem" };
 
 		public override string[] BatchCommand
 		{

@@ -90,7 +90,7 @@ namespace Galvitec.DeviceManager
         /// A new empty list is returned on every call, so no controls are excluded from online
         /// mode.
         /// </summary>
-        public IList<Control> OnlineModeExcludeList => new Utilities.LList<Control>();
+        public IList<Control> OnlineModeExcludeList => new _3S.CoDeSys.Utilities.LList<Control>();
 
         public bool IsOnline 
         { 

@@ -13,7 +13,7 @@ namespace Galvitec.DeviceManager
     /// Editor page for the system bus. It is a plain wrapper that forwards everything to its
     /// control, which owns the web view.
     /// </summary>
-    public class SystemBusConnectorEditorPage : IDisposable, IEditorPage, IEditorPageAppearance3, IEditorPageAppearance2, IEditorPageAppearance, IVisibleEditor, IDeviceManagerErrorPage, IDeviceManagerEditorTestAdapter
+    public partial class SystemBusConnectorEditorPage : IDisposable, IEditorPage, IEditorPageAppearance3, IEditorPageAppearance2, IEditorPageAppearance, IVisibleEditor, IDeviceManagerErrorPage, IDeviceManagerEditorTestAdapter
     {
         #region Fields
 
@@ -59,7 +59,7 @@ namespace Galvitec.DeviceManager
         /// A new empty list is returned on every call, so no controls are excluded from online
         /// mode.
         /// </summary>
-        public IList<Control> OnlineModeExcludeList => new Utilities.LList<Control>();
+        public IList<Control> OnlineModeExcludeList => new _3S.CoDeSys.Utilities.LList<Control>();
 
         public bool IsOnline 
         {
@@ -73,28 +73,24 @@ namespace Galvitec.DeviceManager
 
         #region IDisposable
 
-        public void Dispose()
+        public new void Dispose()
         {
             Dispose(true);
             GC.SuppressFinalize(this);
         }
 
-        protected virtual void Dispose(bool disposing)
+        protected override void Dispose(bool disposing)
         {
             // The WebView2 control is removed before the page control is disposed. This order is
             // kept on every call, whatever the value of disposing.
             _editorPageControl.RemoveWebView2Control();
             _editorPageControl.Dispose();
+            base.Dispose(disposing);
         }
 
         #endregion
 
         #region Public methods
-
-        public void Reload()
-        {
-            _editorPageControl.Reload();
-        }
 
         public void Save(bool bCommit)
         {

@@ -12,17 +12,10 @@ namespace Galvitec.DeviceManager
     /// <summary>
     /// Device editor page which is associated to the device editor and provides the simple input view
     /// </summary>
-    public class SystemBusConnectorEditorPage : UserControl, IEditorPage
+    public partial class SystemBusConnectorEditorPage : UserControl, IEditorPage
     {
 
-        private readonly SystemBusConnectorEditorPageControl _page;
-
-        public Control UIControl => _page;
-
-        public SystemBusConnectorEditorPage(SystemBusConnectorEditor editor)
-        {
-            _page = new SystemBusConnectorEditorPageControl(editor);
-        }
+        public Control UIControl => _editorPageControl;
 
         /// <summary>
         /// Attaches the browser before subscribing to login option changes; Close removes the
@@ -30,7 +23,7 @@ namespace Galvitec.DeviceManager
         /// </summary>
         public void Init()
         {
-            _page.AddWebView2Control(); 
+            _editorPageControl.AddWebView2Control(); 
             SetDisplayFilter(null);
             APEnvironment.LoginOptionsAccessor.PropertyChanged += LoginOptionsAccessor_PropertyChanged;
         }
@@ -50,25 +43,33 @@ namespace Galvitec.DeviceManager
         {
 
             // WebView2-Instanz laden und ggf. PropertyChanged-Event binden
-            IDeviceObject deviceObj = _page.Editor.ConnectorEditorFrame.GetAssociatedDeviceObject(false);
+            IDeviceObject deviceObj = _editorPageControl.Editor.ConnectorEditorFrame.GetAssociatedDeviceObject(false);
             if (deviceObj != null)
             {
-                // This lookup also passes the content GUID of the editor's object, while the
-                // lookups in the page control pass only the project handle and device GUID.
-                Guid assignedContentGuid = _page.Editor.ConnectorEditorFrame.GetMonikaObject().ObjectGuid;
-                DeviceManagerWebView2Wrapper wv2 = APEnvironment.DevicesChangeHandler.GetWebView2(deviceObj.MetaObject.ProjectHandle, deviceObj.MetaObject.ObjectGuid, assignedContentGuid);
+                // The lookup, like those in the page control, takes only the project handle and
+                // device GUID; the content GUID of the editor's object is not part of the key.
+                Guid assignedContentGuid = _editorPageControl.Editor.ConnectorEditorFrame.GetMonikaObject().ObjectGuid;
+                DeviceManagerWebView2Wrapper wv2 = APEnvironment.DevicesChangeHandler.GetWebView2(deviceObj.MetaObject.ProjectHandle, deviceObj.MetaObject.ObjectGuid);
                 // Each call adds another handler, so repeated reloads add duplicate subscriptions
                 // and the page reloads once per subscription.
                 wv2.PropertyChanged += Wv2_PropertyChanged;
             }
             // Only the first input page is hooked, and only when the frame has input pages.
-            if (_page.Editor.ConnectorEditorFrame.InputPages != null && _page.Editor.ConnectorEditorFrame.InputPages.Length > 0)
+            if (_editorPageControl.Editor.ConnectorEditorFrame.InputPages != null && _editorPageControl.Editor.ConnectorEditorFrame.InputPages.Length > 0)
             {
-                ((IGenericEditorPage)_page.Editor.ConnectorEditorFrame.InputPages[0]).Apply += EditorPage_Apply;
+                ((IGenericEditorPage)_editorPageControl.Editor.ConnectorEditorFrame.InputPages[0]).Apply += EditorPage_Apply;
             }
-            _page.RemoveErrorLabel();
+            _editorPageControl.RemoveErrorLabel();
 
-            _page.Reload();
+            _editorPageControl.Reload();
+        }
+
+        /// <summary>
+        /// Changed login options reload the page, as a newly initialized web view does.
+        /// </summary>
+        private void LoginOptionsAccessor_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            _editorPageControl.Reload();
         }
 
         /// <summary>
@@ -78,12 +79,7 @@ namespace Galvitec.DeviceManager
         private void Wv2_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "IsInitialized" || e.PropertyName == "GuiMessages")
-                 _page.Reload();
-        }
-
-        public void Save(bool bCommit)
-        {
-            _page.Save(bCommit);
+                 _editorPageControl.Reload();
         }
 
 

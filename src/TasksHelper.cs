@@ -7,9 +7,7 @@ using _3S.CoDeSys.Core.LanguageModel;
 using _3S.CoDeSys.DeviceObject;
 using _3S.CoDeSys.Utilities;
 using _3S.CoDeSys.TaskConfig;
-using Galvitec.DeviceManager.Connectors.SystemBus;
 using Galvitec.DeviceManager.Properties;
-using Galvitec.DeviceManager.SourceTasksUpdate;
 
 namespace Galvitec.DeviceManager
 {
