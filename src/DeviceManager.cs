@@ -201,7 +201,7 @@ namespace Galvitec.DeviceManager
                     {
                         // Only devices that are not IoLink masters are searched for children.
                         // Devices below a master are not visited.
-                        changedIoChannels = UpdateIoChannelsRecursive(projectHandle, devicesDeviceManagerProject[i].Children, deviceCodesysProject.ChildDevices);
+                        changedIoChannels |= UpdateIoChannelsRecursive(projectHandle, devicesDeviceManagerProject[i].Children, deviceCodesysProject.ChildDevices);
                     }
                 }
             }

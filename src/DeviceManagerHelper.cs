@@ -709,7 +709,7 @@ namespace Galvitec.DeviceManager
 
 					if (managerConnectorPage != null)
 					{
-						managerConnectorPage.PasteSystemBusModule(setupEntry, currentDeviceName);
+						managerConnectorPage.PasteSystemBusModule(nextSetupEntry, currentDeviceName);
 					}
 					else
 					{

@@ -47,8 +47,8 @@ namespace Galvitec.DeviceManager
 
         /// <summary>
         /// Climbs from the given device until its parent is systemBusGuid, so the result is the
-        /// ancestor sitting directly under the system bus. The out list receives that ancestor's
-        /// whole subtree in display order. The loop has no other stop condition, so the object is
+        /// ancestor sitting directly under the system bus. The out list receives that ancestor
+        /// followed by its whole subtree in display order. The loop has no other stop condition, so the object is
         /// expected to lie below systemBusGuid.
         /// </summary>
         public static Tuple<Guid, string, string, string> GetParentSubBusModule(int projectHandle, Guid objectGuid, Guid systemBusGuid, out LList<Tuple<Guid, string, string, string>> allSubBusSubDeviceGuids)
@@ -60,14 +60,16 @@ namespace Galvitec.DeviceManager
                 moDevice = APEnvironment.ObjectMgr.GetObjectToRead(projectHandle, iSubBusSubDevice.MetaObject.ParentObjectGuid);
                 iSubBusSubDevice = (IDeviceObject)moDevice.Object;
             }
-            // The out list is only assigned after the climb, so it reflects the subtree of the
-            // found ancestor and not that of the starting object.
-            allSubBusSubDeviceGuids = new LList<Tuple<Guid, string, string, string>>();
-            allSubBusSubDeviceGuids.AddRange(GetAllSubBusSubModules(moDevice));
             // The returned tuple holds the ancestor's guid, id, name and setup entry, the same
             // shape as the list entries.
             ModuleDataHelper.GetIdAndNameAndSetupEntry(iSubBusSubDevice, out string id, out string name, out string mandatoryArea);
-            return new Tuple<Guid, string, string, string>(moDevice.ObjectGuid, id, name, mandatoryArea);
+            Tuple<Guid, string, string, string> parent = new Tuple<Guid, string, string, string>(moDevice.ObjectGuid, id, name, mandatoryArea);
+            // The out list is only assigned after the climb, so it reflects the subtree of the
+            // found ancestor and not that of the starting object. The ancestor itself comes first.
+            allSubBusSubDeviceGuids = new LList<Tuple<Guid, string, string, string>>();
+            allSubBusSubDeviceGuids.Add(parent);
+            allSubBusSubDeviceGuids.AddRange(GetAllSubBusSubModules(moDevice));
+            return parent;
         }
 
         /// <summary>

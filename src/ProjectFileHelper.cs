@@ -68,9 +68,9 @@ namespace Galvitec.DeviceManager
             IAsyncResult res = null;
             try
             {
-                // The state object carries a second, separate directory service; the callback ends
-                // the delete on that service, not on the one that began it.
-                var delState = new DirServiceStateInformation(device.CreateDirFunctionService());
+                // The state object carries the directory service that begins the delete, so the
+                // callback ends it on the same service.
+                var delState = new DirServiceStateInformation(dirService);
                 // Backslashes are converted to forward slashes for the path on the controller.
                 string deviceFileName = fileName.Replace("\\", "/");
                 res = dirService.BeginDeleteFile(CallbackDeleteRuntimeSync, delState, deviceFileName);

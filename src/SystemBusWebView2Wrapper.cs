@@ -67,7 +67,7 @@ namespace Galvitec.DeviceManager
                     }
                 }
 
-                await UpdateProjectInSystemBusDeviceObject();
+                await UpdateProjectInSystemBusDevice(false, true);
             }
             catch
             {
@@ -84,7 +84,7 @@ namespace Galvitec.DeviceManager
             _syncTaskGuid = UpdateSyncTask(taskManagement);
         }
 
-        private async Task UpdateProjectInSystemBusDeviceObject()
+        public override async Task UpdateProjectInSystemBusDevice(bool updateTaskConfig, bool includeEditors)
         {
             // Clears the pending request even when the update below returns early.
             _updateProjectInSystemBusDevicePending = false;
