@@ -28,6 +28,49 @@ namespace Galvitec.DeviceManager.Tests
 
         internal static string Run(params string[] lines) => string.Concat(lines.Select(s_host.Value.Run));
 
+        internal static Host Host => s_host.Value;
+
+        /// <summary>Opens the bus editor and adds, in the overview tool, a coupler with an IO-Link master and two ports.</summary>
+        internal static readonly string[] SubBus =
+        {
+            "open System_Bus",
+            "tool System_Bus 0 DeviceManagerTool.addModule('16C1 0203', '61442', '1.0.0.0')",
+            "tool System_Bus 0 DeviceManagerTool.addModule('16C1 0301', '61443', '1.0.0.0', 'Module')",
+            "tool System_Bus 0 DeviceManagerTool.addModule('16C1 0401', '61444', '1.0.0.0', 'IoLinkMaster')",
+            "tool System_Bus 0 DeviceManagerTool.addModule('16C1 0401', '61444', '1.0.0.0', 'IoLinkMaster')",
+        };
+
+        /// <summary>The sample project with a new system bus: no modules, nothing stored.</summary>
+        internal static string NewBus => string.Join("\n", Sample.Split('\n').TakeWhile(l => !l.Contains("item ")));
+
+        /// <summary>What the plug-in stored in the system bus: project, configuration, task CRC, I/O application, sync task.</summary>
+        internal static (string Project, string Config, uint Crc, Guid IoApp, Guid SyncTask) Stored(string bus = "System_Bus")
+        {
+            SystemBusDataHelper.GetProject(Host.Device(bus), out var project, out var config, out var crc, out var ioApp, out var syncTask);
+            return (project, config, crc, ioApp, syncTask);
+        }
+
+        /// <summary>What the plug-in stored in a module: id, name, setup entry.</summary>
+        internal static (string Id, string Name, string SetupEntry) Module(string path)
+        {
+            ModuleDataHelper.GetIdAndNameAndSetupEntry(Host.Device(path), out var id, out var name, out var setupEntry);
+            return (id, name, setupEntry);
+        }
+
+        /// <summary>The tool state that a page shows (DeviceManagerTool.status()).</summary>
+        internal static Newtonsoft.Json.Linq.JObject Tool(string node, int page = 0) =>
+            Newtonsoft.Json.Linq.JObject.Parse(Run($"tool {node} {page} DeviceManagerTool.status()"));
+
+        /// <summary>The names of the children of a node, in tree order, read from the printed tree.</summary>
+        internal static string[] Children(string node)
+        {
+            var lines = Run("tree").Split('\n');
+            int i = Array.FindIndex(lines, l => l.TrimStart().StartsWith(node + "  "));
+            int indent = lines[i].Length - lines[i].TrimStart().Length + 2;
+            return lines.Skip(i + 1).TakeWhile(l => l.Length - l.TrimStart().Length >= indent || l.TrimStart().StartsWith("item "))
+                .Where(l => l.Length - l.TrimStart().Length == indent && !l.TrimStart().StartsWith("item ")).Select(l => l.Trim().Split(' ')[0]).ToArray();
+        }
+
         internal static string Sample => File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample.project"));
 
         /// <summary>A file in a fresh temporary folder.</summary>

@@ -118,7 +118,7 @@ namespace CodesysStandIn
             catch (Exception ex)
             {
                 while (ex is TargetInvocationException && ex.InnerException != null) ex = ex.InnerException;
-                Print("error: " + ex.Message);
+                if (!(ex is SilentOperationCancelledException)) Print("error: " + ex.Message);
             }
             Pump(150);
             return _out.ToString();
@@ -219,6 +219,9 @@ namespace CodesysStandIn
 
         internal Project Current_ => _project ?? throw new InvalidOperationException("no project is open");
 
+        /// <summary>The device of the open project at the path, to read back what the plug-in stored.</summary>
+        public IDeviceObject Device(string path) => (IDeviceObject)Current_.Find(path).Object;
+
         internal void OpenProject(string path)
         {
             foreach (var editor in _editors.ToList()) CloseEditor(editor);
@@ -227,6 +230,7 @@ namespace CodesysStandIn
             ProjectFile.Load(this, project, path);
             _project = project;
             _online = null;
+            Messages.Clear();
             PrimaryProjectSwitched?.Invoke(old, project);
             ObjectMgr.RaiseLoadFinished(project.Handle);
             Print($"opened {Path.GetFileName(path)}");
