@@ -32,6 +32,7 @@ namespace Galvitec.DeviceManager.Tests
             Assert.Contains("0x01000004 Level std:INT Output offline=ReadWrite online=Write", parameters);
             Assert.DoesNotContain("0x01000001", parameters);
             Assert.Contains("Outputs 1", Standin.Stored().Project);
+            Assert.Contains("\"name\":\"Level\"", Standin.Stored().Project);
             Assert.DoesNotContain("DI_1", Standin.Stored().Project);
             Assert.Equal(new[] { "Module", "IoLinkMaster", "Port", "Port_1", "Outputs 1" }, ToolDevices(1));
         }

@@ -86,7 +86,7 @@ namespace CodesysStandIn
             new HostCommand("{99c26731-71f6-42cd-8184-434991a5bbc2}", "insert", a => AddDevice(a, _project.Nodes[Selected.ParentObjectGuid], _project.ChildList(Selected.ParentObjectGuid).IndexOf(Selected.ObjectGuid))),
             new HostCommand("{3c9bacd6-cc7d-4ae7-90a6-d35fe7685028}", "plug", a => AddDevice(a, Selected, 0)),
             new HostCommand("{361c88a2-559e-4893-9fc5-c2fc635dcbc4}", "replace", a => UpdateDevice(Selected, int.Parse(a[0]), a[1], a[2])),
-            new HostCommand("{73B2CA6F-8B4E-45cb-9533-EAA108AAF7F7}", "scan", a => Print($"scan {Selected.Name}: " + string.Join(", ", Selected.Children.Select(c => $"{_project.Nodes[c].Name} [{((DeviceObject)_project.Nodes[c].Object).DeviceIdentification}]")))),
+            new HostCommand("{73B2CA6F-8B4E-45cb-9533-EAA108AAF7F7}", "scan", a => Print($"scan {Selected.Name}: " + string.Join(", ", Selected.Children.Select(c => _project.Nodes[c]).Where(n => n.Object is DeviceObject).Select(n => $"{n.Name} [{((DeviceObject)n.Object).DeviceIdentification}]")))),
             new HostCommand("{A0DA4287-64ED-459e-81F0-98AB3667A58F}", "build", a => Compile()),
             new HostCommand("{50dc8f97-9e21-4b15-a504-ea2549ab61e0}", "rebuild", a => Compile()),
             new HostCommand("{095EB048-7E69-4a49-8C7C-3B3EFB494BC5}", "generatecode", a => Compile()),
