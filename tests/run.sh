@@ -4,8 +4,8 @@ set -eu
 cd "$(dirname "$0")/.."
 dotnet build Galvitec.DeviceManager.slnx -nologo -v q
 # The runner runs from the test folder, which is the host program's folder for the stand-in.
-cp -n "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe* tests/bin/Debug/net48/
-cp -n "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.runner.*.dll tests/bin/Debug/net48/
+cp -f "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe* tests/bin/Debug/net48/
+cp -f "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.runner.*.dll tests/bin/Debug/net48/
 run=(mono tests/bin/Debug/net48/xunit.console.exe tests/bin/Debug/net48/Galvitec.DeviceManager.Tests.dll -noappdomain -parallel none "$@")
 [ -n "${DISPLAY:-}" ] || run=(xvfb-run -a "${run[@]}")
 set +e
