@@ -52,6 +52,7 @@ namespace Galvitec.DeviceManager.Tests
             Assert.Contains("\"devices\":{\"guid\":\"0001\",\"name\":\"System_Bus\"", Dump("dumpdevicesetup"));
             Assert.StartsWith("{\"id\":\"0001\",\"name\":\"System_Bus\"", Dump("dumpdevice"));
             Assert.StartsWith("<DeviceManager><Project>", Dump("dumpcustomitem"));
+            Assert.Equal("", Standin.Run("devicemanagertest dumpproject"));
             Standin.Run("open DI_1");
             Assert.StartsWith("<DeviceManager><Id>d1000000-0000-4000-8000-000000000001</Id><Name>DI_1</Name>", Dump("dumpcustomitem"));
             Assert.StartsWith("{\"id\":\"d1000000-0000-4000-8000-000000000001\",\"name\":\"DI_1\"", Dump("dumpdevice"));

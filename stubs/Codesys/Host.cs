@@ -120,7 +120,7 @@ namespace CodesysStandIn
                 while (ex is TargetInvocationException && ex.InnerException != null) ex = ex.InnerException;
                 if (!(ex is SilentOperationCancelledException)) Print("error: " + ex.Message);
             }
-            Pump(150);
+            Pump(250);
             return _out.ToString();
         }
 

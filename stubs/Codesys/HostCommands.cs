@@ -122,7 +122,7 @@ namespace CodesysStandIn
             return true;
         }
 
-        private static string[] Split(string line) =>
+        internal static string[] Split(string line) =>
             Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Cast<Match>().Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToArray();
 
         /// <summary>One batch line: what a user does in the host (README lists the forms).</summary>
@@ -256,7 +256,7 @@ namespace CodesysStandIn
                 if (raw.Trim().Length == 0 || raw.TrimStart().StartsWith("#")) continue;
                 int depth = (raw.Length - raw.TrimStart().Length) / 2;
                 string line = raw.Trim();
-                var w = Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Cast<Match>().Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToArray();
+                var w = Host.Split(line);
                 Node parent = depth > 0 ? parents[depth - 1] : null;
                 if (w[0] == "item")
                 {
