@@ -65,7 +65,6 @@ namespace CodesysStandIn
         internal ObjectManager ObjectMgr { get; }
         internal DeviceRepository Repository { get; }
         internal List<Tuple<IMessageCategory, IMessage>> Messages { get; } = new List<Tuple<IMessageCategory, IMessage>>();
-        internal Host Projects => this;
 
         /// <summary>Starts the host on its own UI thread; switches are the program's "-name" arguments.</summary>
         public static Host Start(IEnumerable<string> switches)
@@ -226,7 +225,7 @@ namespace CodesysStandIn
         {
             foreach (var editor in _editors.ToList()) CloseEditor(editor);
             var old = _project;
-            var project = new Project(_nextHandle++, path);
+            var project = new Project(_nextHandle++);
             ProjectFile.Load(this, project, path);
             _project = project;
             _online = null;

@@ -61,10 +61,10 @@ namespace CodesysStandIn
                 int connectorId = 0;
                 foreach (var connector in device.ConnectorList)
                 {
-                    var factory = Components<IConnectorEditorFactory>().OrderByDescending(f => f.GetMatch(device, connector)).FirstOrDefault();
-                    if (factory != null && factory.GetMatch(device, connector) > 0)
+                    var best = Components<IConnectorEditorFactory>().Select(f => (Factory: f, Match: f.GetMatch(device, connector))).OrderByDescending(m => m.Match).FirstOrDefault();
+                    if (best.Match > 0)
                     {
-                        var connectorEditor = factory.Create(device, connector, null);
+                        var connectorEditor = best.Factory.Create(device, connector, null);
                         connectorEditor.ConnectorId = connectorId;
                         connectorEditor.ConnectorEditorFrame = editor;
                         editor.BaseDeviceEditors.Add(connectorEditor);

@@ -72,7 +72,6 @@ namespace CodesysStandIn
         public Guid ParentSVNodeGuid { get; internal set; }
         public Guid OldParentSVNodeGuid { get; internal set; }
         public int PastePosition { get; internal set; }
-        internal Node Source { get; set; }
         public void ChangeName(string stNewName) => Name = stNewName;
     }
 
@@ -99,7 +98,7 @@ namespace CodesysStandIn
         private Project P(int handle)
         {
             _host.Touch();
-            return _host.Projects.Get(handle);
+            return _host.Get(handle);
         }
 
         private Node N(int handle, Guid guid) =>
@@ -278,7 +277,7 @@ namespace CodesysStandIn
             {
                 var pasted = new PastedObject
                 {
-                    Object = source.Object.Clone(), Name = source.Name, ObjectGuid = Guid.NewGuid(), Source = source,
+                    Object = source.Object.Clone(), Name = source.Name, ObjectGuid = Guid.NewGuid(),
                     ParentSVNodeGuid = newParent, OldParentSVNodeGuid = source.ParentObjectGuid, PastePosition = position,
                 };
                 list.Add(pasted);

@@ -338,10 +338,9 @@ namespace CodesysStandIn
 
     public sealed class Project : IProject
     {
-        internal Project(int handle, string path) { Handle = handle; Path = path; UndoManager = new UndoManager(); }
+        internal Project(int handle) { Handle = handle; UndoManager = new UndoManager(); }
 
         public int Handle { get; }
-        internal string Path { get; }
         internal Dictionary<Guid, Node> Nodes { get; } = new Dictionary<Guid, Node>();
         internal List<Guid> Roots { get; } = new List<Guid>();
         internal UndoManager UndoManager { get; }
