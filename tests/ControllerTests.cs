@@ -22,7 +22,7 @@ namespace Galvitec.DeviceManager.Tests
 
             Assert.Equal("[{\"name\":\"MainTask\",\"cycleTime\":\"20ms\"},{\"name\":\"FastTask\",\"cycleTime\":\"2ms\"}]", Tasks());
             var stored = Standin.Stored();
-            Assert.Contains("\"tasks\":[{\"name\":\"MainTask\",\"cycleTime\":\"20ms\"},{\"name\":\"FastTask\",\"cycleTime\":\"2ms\"}]", stored.Project);
+            Assert.Contains("\"tasks\":[{\"name\":\"MainTask\",\"cycleTime\":\"20ms\"},{\"name\":\"FastTask\",\"cycleTime\":\"2ms\"}]", Standin.Text(stored.Project));
             Assert.NotEqual(0u, stored.Crc);
             Assert.NotEqual(Guid.Empty, stored.IoApp);
 
@@ -74,6 +74,8 @@ namespace Galvitec.DeviceManager.Tests
             Standin.Run("download");
 
             Assert.Equal(ProjectFile(Standin.Stored().Config), File.ReadAllBytes(file));
+            Standin.Run("logout", "update System_Bus 1.0.0.0", "login", "download");
+            Assert.Equal(ProjectFile(Standin.Stored().Project), File.ReadAllBytes(file));
             Standin.Open(Standin.NewBus.Substring(0, Standin.NewBus.IndexOf("  device System_Bus")), "login");
             File.WriteAllText(file, "old");
             Standin.Run("download");

@@ -13,7 +13,7 @@ namespace Galvitec.DeviceManager.Tests
             string output = Standin.Open(Standin.NewBus, "open System_Bus");
 
             Assert.Contains("editor System_Bus: Device Manager, System Bus Details", output);
-            var stored = Standin.Stored().Project;
+            var stored = Standin.Text(Standin.Stored().Project);
             Assert.Contains("\"controller\":\"0000 0001\"", stored);
             Assert.Contains("{\"name\":\"MainTask\",\"cycleTime\":\"10ms\"}", stored);
             Assert.Equal("overview", (string)Standin.Tool("System_Bus")["view"]);
@@ -47,7 +47,7 @@ namespace Galvitec.DeviceManager.Tests
             Assert.Contains("MainTask  task Cyclic T#10ms: IoDrvUR20Control.SYNC_PRG, PLC_PRG", tree);
             Assert.Contains("FastTask  task Cyclic T#2ms: \n", tree.Replace("\r", ""));
             Assert.NotEqual(Guid.Empty, Standin.Stored().SyncTask);
-            Assert.Contains("\"taskManagement\":{\"operationMode\":\"sync\",\"taskConfig\":{\"name\":\"MainTask\"", Standin.Stored().Project);
+            Assert.Contains("\"taskManagement\":{\"operationMode\":\"sync\",\"taskConfig\":{\"name\":\"MainTask\"", Standin.Text(Standin.Stored().Project));
             Assert.Equal("MainTask", (string)Standin.Tool("System_Bus")["taskManagement"]["taskConfig"]["name"]);
         }
 
@@ -65,8 +65,8 @@ namespace Galvitec.DeviceManager.Tests
             Assert.DoesNotContain("Port_Out", parameters);
             Assert.Contains("Temperature", Standin.Module("Port_1").SetupEntry);
             Assert.Contains("IoLinkMaster", Standin.Module("IoLinkMaster").SetupEntry);
-            Assert.Contains("Temperature", Standin.Stored().Project);
-            Assert.Contains("Temperature", Standin.Run("tool System_Bus 0 DeviceManagerProvider.getProject().__zone_symbol__value"));
+            Assert.Contains("Temperature", Standin.Text(Standin.Stored().Project));
+            Assert.Contains("Temperature", Standin.Text(Standin.Run("tool System_Bus 0 DeviceManagerProvider.getProject().__zone_symbol__value").Trim().Trim('"')));
         }
     }
 }

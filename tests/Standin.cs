@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using CodesysStandIn;
 using Xunit;
 
@@ -49,6 +50,10 @@ namespace Galvitec.DeviceManager.Tests
             SystemBusDataHelper.GetProject(Host.Device(bus), out var project, out var config, out var crc, out var ioApp, out var syncTask);
             return (project, config, crc, ioApp, syncTask);
         }
+
+        /// <summary>The text of a project that the tool hands over as hex pairs of its UTF-8 bytes.</summary>
+        internal static string Text(string hex) =>
+            Encoding.UTF8.GetString(Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray());
 
         /// <summary>What the plug-in stored in a module: id, name, setup entry.</summary>
         internal static (string Id, string Name, string SetupEntry) Module(string path)

@@ -31,9 +31,9 @@ namespace Galvitec.DeviceManager.Tests
             string parameters = Standin.Run("params Port");
             Assert.Contains("0x01000004 Level std:INT Output offline=ReadWrite online=Write", parameters);
             Assert.DoesNotContain("0x01000001", parameters);
-            Assert.Contains("Outputs 1", Standin.Stored().Project);
-            Assert.Contains("\"name\":\"Level\"", Standin.Stored().Project);
-            Assert.DoesNotContain("DI_1", Standin.Stored().Project);
+            Assert.Contains("Outputs 1", Standin.Text(Standin.Stored().Project));
+            Assert.Contains("\"name\":\"Level\"", Standin.Text(Standin.Stored().Project));
+            Assert.DoesNotContain("DI_1", Standin.Text(Standin.Stored().Project));
             Assert.Equal(new[] { "Module", "IoLinkMaster", "Port", "Port_1", "Outputs 1" }, ToolDevices(1));
         }
 
@@ -63,7 +63,7 @@ namespace Galvitec.DeviceManager.Tests
             Standin.Run("remove DI_1_1", "rename DO_1 Outputs");
             Assert.Equal(new[] { "Outputs", "DI_1" }, ToolDevices());
             Assert.Equal(new[] { "Outputs", "DI_1" }, Standin.Children("System_Bus"));
-            Assert.DoesNotContain("DI_1_1", Standin.Stored().Project);
+            Assert.DoesNotContain("DI_1_1", Standin.Text(Standin.Stored().Project));
         }
 
         [Fact]
@@ -129,7 +129,7 @@ namespace Galvitec.DeviceManager.Tests
             Assert.Equal("0000 0002", (string)Standin.Tool("System_Bus")["controller"]);
             Assert.Equal("0000 0002", (string)Standin.Tool("System_Bus", 1)["controller"]);
             Assert.Equal("0000 0002", (string)Standin.Tool("DI_1")["controller"]);
-            Assert.Contains("\"controller\":\"0000 0002\"", Standin.Stored().Project);
+            Assert.Contains("\"controller\":\"0000 0002\"", Standin.Text(Standin.Stored().Project));
         }
 
         [Fact]

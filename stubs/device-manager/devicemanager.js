@@ -77,15 +77,24 @@
         if (isRoot) s.taskManagement = project.taskManagement;
         return s;
     }
-    // Deploy data: the devices and the sync settings as an even-length hex string.
+    // The tool hands its project and its deploy data over as even-length upper-case hex pairs of the UTF-8 bytes of their JSON text.
+    function hex(text) {
+        var pairs = '';
+        text = unescape(encodeURIComponent(text));
+        for (var i = 0; i < text.length; i++) pairs += ('0' + (text.charCodeAt(i) & 0xff).toString(16).toUpperCase()).slice(-2);
+        return pairs;
+    }
+    function unhex(pairs) {
+        var text = '';
+        for (var i = 0; i < pairs.length; i += 2) text += String.fromCharCode(parseInt(pairs.substr(i, 2), 16));
+        return decodeURIComponent(escape(text));
+    }
+    // Deploy data: the devices and the sync settings.
     function configuration() {
-        var text = JSON.stringify({
+        return hex(JSON.stringify({
             controller: project.controller, taskManagement: project.taskManagement,
             devices: nodes(project.root).slice(1).map(function (n) { return [n.id, n.type, n.version, n.name]; })
-        });
-        var hex = '';
-        for (var i = 0; i < text.length; i++) hex += ('0' + (text.charCodeAt(i) & 0xff).toString(16).toUpperCase()).slice(-2);
-        return hex;
+        }));
     }
 
     window.DeviceManagerConsumer = { setDeviceData: function () { }, setProjectModified: function () { }, notifyError: function () { } };
@@ -95,11 +104,11 @@
         setProject: function (text) {
             project = newProject();
             if (text) {
-                try { project = JSON.parse(text); } catch (e) { error('The Device Manager project could not be read: ' + e.message); }
+                try { project = JSON.parse(unhex(text)); } catch (e) { error('The Device Manager project could not be read: ' + e.message); }
             }
             modified();
         },
-        getProject: function () { return new Settled(JSON.stringify(project)); },
+        getProject: function () { return new Settled(hex(JSON.stringify(project))); },
         getConfiguration: function () { return new Settled(configuration()); },
         getDeviceSetup: function () { return new Settled({ devices: setupNode(project.root, true) }); },
         getDevice: function (name) { var n = find(name); return new Settled(n ? JSON.stringify(entry(n)) : null); },
