@@ -103,8 +103,7 @@ namespace Galvitec.DeviceManager.Tests
                 crc ^= b;
                 for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
             }
-            string hex = deploy.Trim('\'');
-            string text = string.Join(", ", Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(2 * i, 2), 16)));
+            string text = string.Join(", ", Standin.Bytes(deploy.Trim('\'')));
             return new byte[2].Concat(BitConverter.GetBytes(~crc)).Concat(Encoding.ASCII.GetBytes(text)).ToArray();
         }
 

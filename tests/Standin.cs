@@ -51,9 +51,11 @@ namespace Galvitec.DeviceManager.Tests
             return (project, config, crc, ioApp, syncTask);
         }
 
+        /// <summary>The bytes of a hex pair text.</summary>
+        internal static byte[] Bytes(string hex) => Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray();
+
         /// <summary>The text of a project that the tool hands over as hex pairs of its UTF-8 bytes.</summary>
-        internal static string Text(string hex) =>
-            Encoding.UTF8.GetString(Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray());
+        internal static string Text(string hex) => Encoding.UTF8.GetString(Bytes(hex));
 
         /// <summary>What the plug-in stored in a module: id, name, setup entry.</summary>
         internal static (string Id, string Name, string SetupEntry) Module(string path)

@@ -267,8 +267,7 @@ namespace CodesysStandIn
             DeviceUpdating?.Invoke(this, new DeviceCancelEventArgs(node.ProjectHandle, node.ObjectGuid));
             var old = device.DeviceIdentification;
             device.DeviceIdentification = description.Identification;
-            device.ConnectorList.Clear();
-            device.ConnectorList.AddRange(description.ConnectorList.Select(c => c.Clone()));
+            device.SetConnectors(description.ConnectorList);
             device.Items.Clear();
             Print($"updated {node.Name}: {old} -> {description.Identification}");
             DeviceUpdated?.Invoke(this, new DeviceEventArgs2(node.ProjectHandle, node.ObjectGuid, description.Identification, old));

@@ -139,11 +139,14 @@ namespace CodesysStandIn
             return node.ObjectGuid;
         }
 
-        private void Attach(Project project, Node node, int index, IEnumerable<Node> subtree)
+        /// <summary>Puts the node among its parent's children at the index (appended when out of range) and returns where it went.</summary>
+        private int Attach(Project project, Node node, int index, IEnumerable<Node> subtree)
         {
             var siblings = project.ChildList(node.ParentObjectGuid);
-            siblings.Insert(index < 0 || index > siblings.Count ? siblings.Count : index, node.ObjectGuid);
+            index = index < 0 || index > siblings.Count ? siblings.Count : index;
+            siblings.Insert(index, node.ObjectGuid);
             foreach (var n in subtree) project.Nodes[n.ObjectGuid] = n;
+            return index;
         }
 
         private List<Node> Detach(Project project, Node node, bool raise)
@@ -196,9 +199,7 @@ namespace CodesysStandIn
         {
             project.ChildList(node.ParentObjectGuid).Remove(node.ObjectGuid);
             node.ParentObjectGuid = parent;
-            var siblings = project.ChildList(parent);
-            index = index < 0 || index > siblings.Count ? siblings.Count : index;
-            siblings.Insert(index, node.ObjectGuid);
+            index = Attach(project, node, index, new Node[0]);
             ObjectMoved?.Invoke(this, new ObjectMovedEventArgs(project.Handle, node.ObjectGuid, index));
         }
 

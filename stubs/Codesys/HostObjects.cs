@@ -232,13 +232,10 @@ namespace CodesysStandIn
 
     public sealed class DeviceObject : HostObject, IDeviceObject2
     {
-        internal DeviceObject(IDeviceIdentification identification, DeviceDescription description)
+        internal DeviceObject(IDeviceIdentification identification, IEnumerable<Connector> connectors)
         {
             DeviceIdentification = identification;
-            if (description != null)
-            {
-                foreach (var connector in description.ConnectorList) ConnectorList.Add(connector.Clone());
-            }
+            SetConnectors(connectors);
         }
 
         public IDeviceIdentification DeviceIdentification { get; internal set; }
@@ -249,10 +246,16 @@ namespace CodesysStandIn
         internal CustomItemList Items { get; } = new CustomItemList();
         internal bool Disabled { get; set; }
 
+        /// <summary>Replaces the connectors by copies of the given ones.</summary>
+        internal void SetConnectors(IEnumerable<Connector> connectors)
+        {
+            ConnectorList.Clear();
+            ConnectorList.AddRange(connectors.Select(c => c.Clone()));
+        }
+
         internal override HostObject Clone()
         {
-            var device = new DeviceObject(DeviceIdentification, null) { Disabled = Disabled };
-            foreach (var connector in ConnectorList) device.ConnectorList.Add(connector.Clone());
+            var device = new DeviceObject(DeviceIdentification, ConnectorList) { Disabled = Disabled };
             device.Items.AddRange(Items);
             return device;
         }
@@ -323,8 +326,11 @@ namespace CodesysStandIn
 
         public IDeviceIdentification CreateDeviceIdentification(int nType, string stId, string stVersion) => new Identification(nType, stId, stVersion);
 
-        internal DeviceObject CreateDevice(int type, string id, string version) =>
-            new DeviceObject(new Identification(type, id, version), Find(new Identification(type, id, version)));
+        internal DeviceObject CreateDevice(int type, string id, string version)
+        {
+            var identification = new Identification(type, id, version);
+            return new DeviceObject(identification, Find(identification)?.ConnectorList ?? new ConnectorCollection());
+        }
     }
 
     /// <summary>The object factory for devices: arguments type, id, version, ...</summary>
