@@ -400,10 +400,9 @@ namespace Galvitec.DeviceManager
             _deviceManagerProjectLoaded = false;
             try
             {
-                // The CRC is taken over ASCII bytes, so non-ASCII characters all map to '?'.
-                // Projects that differ only in such characters give the same CRC and are not
-                // resent.
-                byte[] byteValue = Encoding.ASCII.GetBytes(project);
+                // The CRC is taken over UTF-8 bytes, so projects that differ only in non-ASCII
+                // characters still give different CRCs and are resent.
+                byte[] byteValue = Encoding.UTF8.GetBytes(project);
                 CRCSum crcSum = new CRCSum();
                 uint projectCrc = crcSum.CRC32Finish(byteValue, byteValue.Length);
                 if (string.IsNullOrWhiteSpace(project) || projectCrc != _projectCrc)
@@ -610,11 +609,11 @@ namespace Galvitec.DeviceManager
 
                     if (_enableDeviceCommunication)
                     {
-                        await _webBrowser.ExecuteScriptAsync(log + "DeviceManagerProvider.show(" + deviceId + ").then(DeviceManagerProvider.disableDeviceCommunication().then(DeviceManagerProvider.disableDeviceCommunication()));");
+                        await _webBrowser.ExecuteScriptAsync(log + "DeviceManagerProvider.show(" + deviceId + ").then(DeviceManagerProvider.disableDeviceCommunication().then(DeviceManagerProvider.enableEditState()));");
                     }
                     else
                     {
-                        await _webBrowser.ExecuteScriptAsync(log + $"DeviceManagerProvider.show({deviceId}).then(DeviceManagerProvider.disableDeviceCommunication());");
+                        await _webBrowser.ExecuteScriptAsync(log + $"DeviceManagerProvider.show({deviceId}).then(DeviceManagerProvider.enableEditState());");
                     }
                 }
             }
@@ -887,6 +886,14 @@ namespace Galvitec.DeviceManager
 
         private void OnTimerTick(object sender, EventArgs e)
         {
+            // A disposed browser that ReloadBrowserAsync did not replace means the wrapper was
+            // discarded, so its timer is released.
+            if (_webBrowser != null && _webBrowser.IsDisposed)
+            {
+                _timer.Dispose();
+                return;
+            }
+
             if (_deviceManagerConsumer.ProjectModified)
             {
                 // The first change notification after SetProject comes from the load itself, so it

@@ -39,14 +39,14 @@ namespace Galvitec.DeviceManager
 
         /// <summary>
         /// Nested setup: the root's direct children become modules, and each module builds its own
-        /// subtree recursively.
+        /// subtree recursively. A root without a children array has no modules.
         /// </summary>
         public CdsDeviceSetup(DeviceManagerDeviceSetup2 deviceSetup)
         {
             SystembusDevice = new CdsDeviceReference(deviceSetup.devices, null);
 
             ModuleDevices = new LList<CdsDeviceReference>();
-            foreach (DeviceManagerDeviceReference2 module in deviceSetup.devices.children)
+            foreach (DeviceManagerDeviceReference2 module in deviceSetup.devices.children ?? new DeviceManagerDeviceReference2[0])
             {
                 ModuleDevices.Add(new CdsDeviceReference(module, SystembusDevice));
             }

@@ -94,7 +94,8 @@ namespace Galvitec.DeviceManager
             {
                 // Channels are compared by position, so the same channels in a different order
                 // count as a change. The data type is compared without regard to case.
-                if (ioChannelsOld[i].Name != ioChannelsNew[i].Name
+                if (ioChannelsOld[i].ParameterId != ioChannelsNew[i].ParameterId
+                    || ioChannelsOld[i].Name != ioChannelsNew[i].Name
                     || ioChannelsOld[i].Description != ioChannelsNew[i].Description
                     || ioChannelsOld[i].DataType.ToUpperInvariant() != ioChannelsNew[i].DataType.ToUpperInvariant()
                     || ioChannelsOld[i].ChannelType != ioChannelsNew[i].ChannelType

@@ -1,4 +1,5 @@
 using _3S.CoDeSys.Core.Device;
+using _3S.CoDeSys.Core.Messages;
 using _3S.CoDeSys.Core.Objects;
 using _3S.CoDeSys.DeviceObject;
 using _3S.CoDeSys.Utilities;
@@ -210,10 +211,6 @@ namespace Galvitec.DeviceManager
             catch
             {
             }
-            finally
-            {
-                _inUpdateProjectInSystemBusDevice = false;
-            }
         }
 
         /// <summary>
@@ -331,8 +328,11 @@ namespace Galvitec.DeviceManager
                     ProjectFileHelper.DownloadProjectFileToDevice(ObjectsHelper.GetHostStub(_projectHandle, _systemBusGuid).ObjectGuid, "wmdevicemanager.prj", projectFileData);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                // A file that could not be written or downloaded is reported in the message view,
+                // linked to the system bus.
+                APEnvironment.MessageStorage.AddMessage(DeviceManagerMessageCategory.Instance, new DeviceManagerMessage(ex.Message, Severity.Error, _projectHandle, _systemBusGuid));
             }
         }
 
@@ -495,7 +495,6 @@ namespace Galvitec.DeviceManager
             ref LList<IDeviceObject> pastingDevices, ref LList<IDeviceObject> droppedDevices)
         {
             bool changed = false;
-            int deviceCodesysIndex = 0;
 
             for (int i = 0; i < devicesDeviceManagerProject.Count; i++)
             {
@@ -517,14 +516,14 @@ namespace Galvitec.DeviceManager
                     // Add device
                     //
                     IDeviceObject pastingObject = null;
-                    // The index into the pasted devices is the count of editor modules at this
-                    // level that had no device-tree match so far. For example, if i is 3 and one
-                    // module before it matched, this is the third new module and takes pasted
-                    // device 2.
-                    int devicesCount = i - deviceCodesysIndex;
-                    if (pastingDevices != null && pastingDevices.Count > devicesCount)
+                    // Every new module, at any level, takes the first pasted device left in the
+                    // list, so the pasted devices are used in the order they were pasted.
+                    if (pastingDevices != null && pastingDevices.Count > 0)
                     {
-                        pastingObject = pastingDevices[devicesCount];
+                        pastingObject = pastingDevices[0];
+                        // The entry is removed even when it does not match, so the next new module
+                        // takes the entry after it.
+                        pastingDevices.RemoveAt(0);
                         // A pasted device is reused only if its identification id, type and
                         // version all equal the editor module's. Otherwise a fresh device is
                         // created.
@@ -536,10 +535,6 @@ namespace Galvitec.DeviceManager
                         {
                             pastingObject = null;
                         }
-
-                        // The entry is removed from the list even when it did not match, so the
-                        // next new module's index still lines up with the remaining entries.
-                        pastingDevices.Remove(pastingObject);
                     }
 
                     // While a drop is in progress, no device is added here, and changed stays
@@ -568,8 +563,6 @@ namespace Galvitec.DeviceManager
                 {
                     // Device already exists
                     //
-                    deviceCodesysIndex++;
-
                     // Check if child device was added
                     //
                     if (devicesDeviceManagerProject[i].Children != null && devicesDeviceManagerProject[i].Children.Count > 0)
@@ -630,7 +623,7 @@ namespace Galvitec.DeviceManager
                         //
                         CdsDeviceObject deviceExisting = devicesCodesysProject.Find(delegate (CdsDeviceObject codesysDevice)
                         {
-                            return (codesysDevice.Id == idExistingDevice) || (codesysDevice.Name == nameExistingDevice);
+                            return (codesysDevice.Id == idExistingDevice) || (codesysDevice.Name == nameExistingDevice) || (codesysDevice.ObjectName == nameExistingDevice);
                         });
 
                         APEnvironment.Engine.InvokeInPrimaryThread(new MoveDeviceDelegate(MoveDevice), new object[] {
@@ -717,11 +710,16 @@ namespace Galvitec.DeviceManager
                 //
                 if (idCodesysDevice == string.Empty)
                 {
+                    // The module is paired with the editor module at its index in the device tree:
+                    // modules that the add pass put into the tree are not in the local list.
+                    IOrderedSubObjects systemBusDevice = (IOrderedSubObjects)APEnvironment.ObjectMgr.GetObjectToRead(_projectHandle, _systemBusGuid).Object;
+                    CdsDeviceReference deviceDeviceManagerProject = devicesDeviceManagerProject[systemBusDevice.GetChildIndex(devicesCodesysProject[i].ObjectGuid)];
+
                     // Only the renaming middleware subsystem sets the codesys module name
                     // (search for ModuleDeviceConfig.RENAMING_MIDDLEWARE_SUBSYSTEM for details)                    
-                    if (nameCodesysDevice != devicesDeviceManagerProject[i].Name)
+                    if (nameCodesysDevice != deviceDeviceManagerProject.Name)
                     {
-                        RenameSystemBusModule(devicesCodesysProject[i].ObjectGuid, devicesDeviceManagerProject[i].Name, devicesCodesysProject[i].ObjectName);
+                        RenameSystemBusModule(devicesCodesysProject[i].ObjectGuid, deviceDeviceManagerProject.Name, devicesCodesysProject[i].ObjectName);
                     }
                     else
                     {

@@ -564,7 +564,7 @@ namespace Galvitec.DeviceManager
             }
             else if (ObjectsHelper.IsDeviceManagerSystemBusDevice(e.ProjectHandle, e.ObjectGuid, out IDeviceObject systemBusDevice))
             {
-                InUpdateSystemBusDevice = true;
+                InUpdateSystemBusDevice = false;
                 DeviceManagerHelper.HandleSystemBusDeviceUpdated(systemBusDevice);
             }
         }

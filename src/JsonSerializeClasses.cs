@@ -69,8 +69,8 @@ namespace Galvitec.DeviceManager
                     return devices;
                 }
 
-                // Assumes the root always has a children array; a null array here throws.
-                foreach (DeviceManagerDeviceReference2 child in devices.children)
+                // A root without a children array has nothing more to search.
+                foreach (DeviceManagerDeviceReference2 child in devices.children ?? new DeviceManagerDeviceReference2[0])
                 {
                     if (child.guid == guid)
                     {

@@ -2,6 +2,7 @@ namespace Galvitec.DeviceManager
 {
     using System;
     using System.Collections.Generic;
+    using System.Security;
     using System.Xml;
     using _3S.CoDeSys.Core.Device;
     using _3S.CoDeSys.Core.Objects;
@@ -204,7 +205,7 @@ namespace Galvitec.DeviceManager
             {
                 ((ICustomItemList2)moduleDevice.CustomItems).Remove(deviceManagerCustomItem);
             }
-            ((ICustomItemList2)moduleDevice.CustomItems).Add($@"<DeviceManager><Id>{id}</Id><Name>{name}</Name></DeviceManager>", -1);
+            ((ICustomItemList2)moduleDevice.CustomItems).Add($@"<DeviceManager><Id>{SecurityElement.Escape(id)}</Id><Name>{SecurityElement.Escape(name)}</Name></DeviceManager>", -1);
         }
 
         public static void UpdateIdAndNameAndSetupEntry(int projectHandle, Guid moduleGuid, string id, string name, string setupEntry)
@@ -243,7 +244,7 @@ namespace Galvitec.DeviceManager
             {
                 ((ICustomItemList2)moduleDevice.CustomItems).Remove(deviceManagerCustomItem);
             }
-            ((ICustomItemList2)moduleDevice.CustomItems).Add($@"<DeviceManager><Id>{id}</Id><Name>{name}</Name><SetupEntry><![CDATA[{setupEntry}]]></SetupEntry></DeviceManager>", -1);
+            ((ICustomItemList2)moduleDevice.CustomItems).Add($@"<DeviceManager><Id>{SecurityElement.Escape(id)}</Id><Name>{SecurityElement.Escape(name)}</Name><SetupEntry><![CDATA[{setupEntry}]]></SetupEntry></DeviceManager>", -1);
         }
 
         #endregion

@@ -266,10 +266,10 @@ namespace Galvitec.DeviceManager
                     var project = jsonPromiseObjectStringReturn.__zone_symbol__value;
                     if (!string.IsNullOrWhiteSpace(project))
                     {
-                        // The CRC is computed over the ASCII bytes of the project string. When it
+                        // The CRC is computed over the UTF-8 bytes of the project string. When it
                         // equals the last value pushed, all other instances are left alone, which
                         // stops changes from echoing back and forth between the instances.
-                        byte[] projectBytes = Encoding.ASCII.GetBytes(project);
+                        byte[] projectBytes = Encoding.UTF8.GetBytes(project);
                         CRCSum crc32 = new CRCSum();
                         uint projectCrc = crc32.CRC32Finish(projectBytes, projectBytes.Length);
                         if (projectCrc != _projectCrc)

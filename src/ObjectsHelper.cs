@@ -529,11 +529,11 @@ namespace Galvitec.DeviceManager
             {
                 return false;
             }
-            // FindDeviceByName returns Guid.Empty when nothing matches. So a free name passes only
-            // when ownGuid is Guid.Empty, and a used name passes only when it belongs to ownGuid
-            // itself, for example when renaming to the current name.
+            // FindDeviceByName returns Guid.Empty when nothing matches. A free name passes, and a
+            // used name passes only when it belongs to ownGuid itself, for example when renaming
+            // to the current name.
             Guid retVal = FindDeviceByName(projectHandle, mosHost.ObjectGuid, name);
-            if (retVal != ownGuid)
+            if (retVal != Guid.Empty && retVal != ownGuid)
             {
                 return false;
             }

@@ -167,6 +167,7 @@ namespace Galvitec.DeviceManager
             if (_errorLabel != null)
             {
                 Controls.Remove(_errorLabel);
+                _errorLabel.Dispose();
                 _errorLabel = null;
             }
         }

@@ -161,7 +161,8 @@ namespace Galvitec.DeviceManager
 
             // The task CRC and IO application are not compared here because this overload keeps
             // their previous stored values.
-            if (project != prevProject || config != prevConfig ||
+            // A blank config is not stored and reads back as null, so null and empty count as equal.
+            if (project != prevProject || (config ?? string.Empty) != (prevConfig ?? string.Empty) ||
                 syncTaskGuid != prevSyncTaskGuid) {
                 IMetaObject metaObject = null;
                 try {
@@ -199,7 +200,7 @@ namespace Galvitec.DeviceManager
 
             // Any difference in the five stored values rewrites the custom item and the size and
             // CRC parameters; if none differ the device object is left untouched.
-            if (project != prevProject || config != prevConfig ||
+            if (project != prevProject || (config ?? string.Empty) != (prevConfig ?? string.Empty) ||
                 taskConfigCrc != prevTaskConfigCrc || ioAppGuid != prevIoAppGuid || syncTaskGuid != prevSyncTaskGuid) {
                 IMetaObject metaObject = null;
                 try {
@@ -254,7 +255,7 @@ namespace Galvitec.DeviceManager
             SystemBusDataHelper.GetProject(projectHandle, systemBusGuid, out prevProject, out prevConfig, out prevTaskConfigCrc,
                 out prevIoAppGuid, out prevSyncTaskGuid);
 
-            if (config != prevConfig) {
+            if ((config ?? string.Empty) != (prevConfig ?? string.Empty)) {
                 IMetaObject metaObject = null;
                 try {
                     metaObject = APEnvironment.ObjectMgr.GetObjectToModify(projectHandle, systemBusGuid);

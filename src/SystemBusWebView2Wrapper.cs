@@ -112,10 +112,9 @@ namespace Galvitec.DeviceManager
                     string project = getProject.__zone_symbol__value;
                     if (!string.IsNullOrWhiteSpace(project))
                     {
-                        // The CRC over the ASCII bytes detects changes, so unchanged projects are
-                        // not stored again. Non-ASCII characters become '?', so edits made only in
-                        // such characters go undetected.
-                        byte[] projectBytes = System.Text.Encoding.ASCII.GetBytes(project);
+                        // The CRC over the UTF-8 bytes detects changes, so unchanged projects are
+                        // not stored again.
+                        byte[] projectBytes = System.Text.Encoding.UTF8.GetBytes(project);
 
                         CRCSum crcSum = new CRCSum();
                         uint projectCrc = crcSum.CRC32Finish(projectBytes, projectBytes.Length);

@@ -20,6 +20,9 @@ namespace Galvitec.DeviceManager
                 // this is needed to avoid 100% CPU utilization
                 System.Threading.Thread.Sleep(10);
             }
+
+            // A faulted or cancelled task throws its exception here, as awaiting it would.
+            task.GetAwaiter().GetResult();
         }
     }
 }

@@ -203,6 +203,10 @@ namespace Galvitec.DeviceManager
         /// </summary>
         public static int GetSyncPrgIndex(int projectHandle, Guid taskGuid)
         {
+            if (!APEnvironment.ObjectMgr.ExistsObject(projectHandle, taskGuid))
+            {
+                return -1;
+            }
             ITaskObject task = APEnvironment.ObjectMgr.GetObjectToRead(projectHandle, taskGuid).Object as ITaskObject;
             if (task != null && task.POUs != null)
             {
@@ -288,9 +292,8 @@ namespace Galvitec.DeviceManager
                 int indexSyncTask = -1;
                 for (int i = 0; i < task.POUs.Count; i++)
                 {
-                    // The comparison here is case-sensitive, unlike the other sync program
-                    // lookups, so a call written with different casing is not removed.
-                    if (task.POUs[i].Name == "IoDrvUR20Control.SYNC_PRG")
+                    // Matched ignoring case, like the other sync program lookups.
+                    if (string.Compare(task.POUs[i].Name, "IoDrvUR20Control.SYNC_PRG", StringComparison.InvariantCultureIgnoreCase) == 0)
                     {
                         indexSyncTask = i;
                         break;

@@ -92,6 +92,10 @@ namespace Galvitec.DeviceManager.Tests
             Standin.Open(Standin.Sample);
             Assert.Equal("_3_Axis_Drive", ObjectsHelper.BuildIecIdentifier("3 Axis-Drive!"));
             Assert.Equal("IF_", ObjectsHelper.BuildIecIdentifier("IF"));
+            var module = Standin.Host.Device("DI_1").MetaObject;
+            var host = ObjectsHelper.GetHostStub(module.ProjectHandle, module.ObjectGuid);
+            Assert.True(ObjectsHelper.CheckUniqueIdentifier(module.ProjectHandle, "Inputs", module.ObjectGuid, host, null));
+            Assert.False(ObjectsHelper.CheckUniqueIdentifier(module.ProjectHandle, "DO_1", module.ObjectGuid, host, null));
         }
     }
 }

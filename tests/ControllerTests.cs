@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using _3S.CoDeSys.DeviceEditor;
 using Xunit;
 
 namespace Galvitec.DeviceManager.Tests
@@ -43,6 +44,7 @@ namespace Galvitec.DeviceManager.Tests
             Assert.Contains("compile Application: 1 errors", notFirst);
             Assert.Contains("compile Application: 1 errors", twice);
             Assert.Contains("[Build] Error: Task 'IoDrvUR20Control.SYNC_PRG'", Standin.Run("messages"));
+            Assert.Contains("compile Application: 1 errors", Standin.Run("tool System_Bus 1 DeviceManagerTool.setSyncTask('FastTask')", "task remove FastTask", "build"));
         }
 
         [Fact]
@@ -62,6 +64,8 @@ namespace Galvitec.DeviceManager.Tests
             Assert.NotEqual(Guid.Empty, updated.IoApp);
             Standin.Run("update DI_1 1.0.0.0", "update PLC 1.0.0.0");
             Assert.Equal(updated, Standin.Stored());
+            var bus = Standin.Host.Device("System_Bus").MetaObject;
+            Assert.True(((IDeviceEditorFrame2)Standin.Host.GetEditors(bus.ProjectHandle, bus.ObjectGuid)[0]).BaseDeviceEditors.OfType<SystemBusConnectorEditor>().Single().SkipReload);
         }
 
         [Fact]
@@ -92,6 +96,10 @@ namespace Galvitec.DeviceManager.Tests
 
             string other = Path.GetDirectoryName(Standin.TempFile("x"));
             Assert.Equal("boot application files: Visu.app", Standin.Run("active Visu", $"bootapp \"{other}\"").Trim());
+
+            string blocked = Directory.CreateDirectory(Standin.TempFile("wmdevicemanager.prj")).FullName;
+            Assert.Contains($"[Device Manager] Error: Access to the path '{blocked}' is denied. (PLC.System_Bus)",
+                Standin.Run("active Application", $"bootapp \"{Path.GetDirectoryName(blocked)}\"", "messages"));
         }
 
         /// <summary>Two bytes 0, the CRC-32 of the deploy text, then its hex pairs as decimal numbers joined by ", ".</summary>

@@ -67,6 +67,9 @@ namespace Galvitec.DeviceManager.Tests
             Assert.Contains("IoLinkMaster", Standin.Module("IoLinkMaster").SetupEntry);
             Assert.Contains("Temperature", Standin.Text(Standin.Stored().Project));
             Assert.Contains("Temperature", Standin.Text(Standin.Run("tool System_Bus 0 DeviceManagerProvider.getProject().__zone_symbol__value").Trim().Trim('"')));
+
+            Standin.Run("open Module", "copy IoLinkMaster", "paste Module");
+            Assert.Equal(new[] { "IoLinkMaster", "Port_2", "Port", "Port_1_1", "Port_1" }, Standin.Tool("System_Bus")["devices"].Select(d => (string)d).Skip(3));
         }
     }
 }

@@ -35,6 +35,17 @@ namespace Galvitec.DeviceManager.Tests
             Assert.Contains("\"name\":\"Level\"", Standin.Text(Standin.Stored().Project));
             Assert.DoesNotContain("DI_1", Standin.Text(Standin.Stored().Project));
             Assert.Equal(new[] { "Module", "IoLinkMaster", "Port", "Port_1", "Outputs 1" }, ToolDevices(1));
+
+            Standin.Run("tool System_Bus 0 DeviceManagerTool.renameModule('Outputs 1', 'In & Out')", "tool System_Bus 0 DeviceManagerTool.removeModule('Module')");
+            Assert.Equal(new[] { "In_Out" }, Standin.Children("System_Bus"));
+            Assert.Equal(("d2000000-0000-4000-8000-000000000002", "In & Out"), (Standin.Module("In_Out").Id, Standin.Module("In_Out").Name));
+
+            // A module without stored Device Manager data, with a new module added ahead of it.
+            Standin.Open(string.Join("\n", Standin.Sample.Split('\n').Where(l => !l.Contains("<Id>d1000000"))), "open System_Bus",
+                "tool System_Bus 0 DeviceManagerTool.addModule('16C1 0201', '61442', '1.0.0.0', null, 'DI_1')");
+            Assert.Equal(new[] { "Module", "DI_1", "DO_1" }, Standin.Children("System_Bus"));
+            Assert.Equal(new[] { "Module", "DI_1", "DO_1" }, ToolDevices());
+            Assert.Equal("d1000000-0000-4000-8000-000000000001", Standin.Module("DI_1").Id);
         }
 
         [Fact]
@@ -64,6 +75,11 @@ namespace Galvitec.DeviceManager.Tests
             Assert.Equal(new[] { "Outputs", "DI_1" }, ToolDevices());
             Assert.Equal(new[] { "Outputs", "DI_1" }, Standin.Children("System_Bus"));
             Assert.DoesNotContain("DI_1_1", Standin.Text(Standin.Stored().Project));
+
+            string noted = Standin.Sample.Replace("1.0.0.0\n      item <DeviceManager><Id>d2", "1.0.0.0\n      item <Note>X3</Note>\n      item <DeviceManager><Id>d2");
+            Standin.Open(noted, "open System_Bus", "copy DI_1 DO_1", "paste System_Bus");
+            Assert.Equal(new[] { "DI_1", "DO_1", "DI_1_1", "DO_1_1" }, Standin.Children("System_Bus"));
+            Assert.Contains("DO_1_1  device [61442 16C1 0202 1.0.0.0]  icon=host\n        item <Note>X3</Note>", Standin.Run("tree"));
         }
 
         [Fact]
