@@ -9,6 +9,7 @@ using System.Xml.Serialization;
 using _3S.CoDeSys.Core;
 using _3S.CoDeSys.Core.Commands;
 using _3S.CoDeSys.Core.Components;
+using _3S.CoDeSys.Core.Messages;
 using _3S.CoDeSys.Core.Objects;
 using _3S.CoDeSys.Core.Online;
 
@@ -493,7 +494,10 @@ namespace Galvitec.DeviceManager
                 var webview2 = APEnvironment.DevicesChangeHandler.GetWebView2(projectHandle, ((IObject)device).MetaObject.ObjectGuid);
                 webview2.WriteProjectFile(gatewayProjectFile);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                APEnvironment.MessageStorage.AddMessage(DeviceManagerMessageCategory.Instance, new DeviceManagerMessage(ex.Message, Severity.Error, projectHandle, ((IObject)device).MetaObject.ObjectGuid));
+            }
         }
     }
 }
