@@ -112,7 +112,7 @@ namespace Galvitec.DeviceManager
 
         #endregion
 
-        #region IDeviceManagerEditorTestAdpater
+        #region IDeviceManagerEditorTestAdapter
 
         public void DumpDeviceManagerProject(string filePath)
         {
