@@ -31,12 +31,12 @@ namespace Galvitec.DeviceManager
         /// </summary>
         public virtual string[] CreateBatchArguments(bool bInvokedByContextMenu, _3S.CoDeSys.Core.Commands.IStandardCommand originalCommand)
         {
-            IDeviceObject deviceObject, box, terminal, dataPoint;
+            IDeviceObject systemBusDevice, moduleDevice, subBusDevice, subBusSubDevice;
             if (null != APEnvironment.Engine.Projects.PrimaryProject &&
                 null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
                 APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
                 ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle,
-                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out deviceObject, out box, out terminal, out dataPoint))
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out systemBusDevice, out moduleDevice, out subBusDevice, out subBusSubDevice))
             {
                 return new string[0];
             }
@@ -54,12 +54,12 @@ namespace Galvitec.DeviceManager
         /// </summary>
         public virtual void ExecuteBatch(string[] arguments, _3S.CoDeSys.Core.Commands.ICommand originalCommand)
         {
-            IDeviceObject deviceObject, box, terminal, dataPoint;
+            IDeviceObject systemBusDevice, moduleDevice, subBusDevice, subBusSubDevice;
             if (null != APEnvironment.Engine.Projects.PrimaryProject &&
                 null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
                 APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
                 ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle,
-                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out deviceObject, out box, out terminal, out dataPoint))
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out systemBusDevice, out moduleDevice, out subBusDevice, out subBusSubDevice))
             {
             }
             else
@@ -90,12 +90,12 @@ namespace Galvitec.DeviceManager
         public virtual bool GetEnabled(_3S.CoDeSys.Core.Commands.ICommand originalCommand)
         {
             bool result = originalCommand.Enabled;
-            IDeviceObject deviceObject, box, terminal, dataPoint;
+            IDeviceObject systemBusDevice, moduleDevice, subBusDevice, subBusSubDevice;
             if (result && null != APEnvironment.Engine.Projects.PrimaryProject &&
                 null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
                 APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
                 ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle,
-                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out deviceObject, out box, out terminal, out dataPoint))
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out systemBusDevice, out moduleDevice, out subBusDevice, out subBusSubDevice))
             {
                 result = false;
             }

@@ -25,21 +25,18 @@ namespace Galvitec.DeviceManager
             }
         }
 
-        /// <summary>
-        /// The out parameters here are, in order, projectBus, deviceObject, box and terminal.
-        /// </summary>
         public override string[] CreateBatchArguments(bool bInvokedByContextMenu, _3S.CoDeSys.Core.Commands.IStandardCommand originalCommand)
         {
-            IDeviceObject projectBus, deviceObject, box, terminal;
+            IDeviceObject systemBusDevice, moduleDevice, subBusDevice, subBusSubDevice;
             if (null != APEnvironment.Engine.Projects.PrimaryProject &&
                 null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
                 APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
                 ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle, 
-                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out projectBus, out deviceObject, out box, out terminal))
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out systemBusDevice, out moduleDevice, out subBusDevice, out subBusSubDevice))
             {
                 // Only the bus node itself, with all three sub-device outputs null, gets empty
                 // arguments; sub-devices fall through to the original arguments.
-                if (null == deviceObject && null == box && null == terminal)
+                if (null == moduleDevice && null == subBusDevice && null == subBusSubDevice)
                 {
                     return new string[0];
                 }
@@ -55,7 +52,7 @@ namespace Galvitec.DeviceManager
 
         public override void ExecuteBatch(string[] arguments, _3S.CoDeSys.Core.Commands.ICommand originalCommand)
         {
-            IDeviceObject projectBus, deviceObject, box, terminal;
+            IDeviceObject systemBusDevice, moduleDevice, subBusDevice, subBusSubDevice;
             // The redirect needs an empty, non-null array, matching what CreateBatchArguments
             // returns for the bus node. Null or non-empty arguments, such as those from a script,
             // go to the original command.
@@ -64,51 +61,47 @@ namespace Galvitec.DeviceManager
                 null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
                 APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
                 ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle,
-                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out projectBus, out deviceObject, out box, out terminal))
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out systemBusDevice, out moduleDevice, out subBusDevice, out subBusSubDevice))
             {
-                if (null == deviceObject && null == box && null == terminal)
+                if (null == moduleDevice && null == subBusDevice && null == subBusSubDevice)
                 {
                     // Opens the bus object found by the lookup, not the selected node, so the bus
                     // editor comes up instead of the add dialog.
-                    IMetaObjectStub projectBusStub = APEnvironment.ObjectMgr.GetMetaObjectStub(projectBus.MetaObject.ProjectHandle, projectBus.MetaObject.ObjectGuid);
-                    APEnvironment.Engine.Frame.OpenEditorView(projectBusStub, Guid.Empty, null);
+                    IMetaObjectStub systemBusStub = APEnvironment.ObjectMgr.GetMetaObjectStub(systemBusDevice.MetaObject.ProjectHandle, systemBusDevice.MetaObject.ObjectGuid);
+                    APEnvironment.Engine.Frame.OpenEditorView(systemBusStub, Guid.Empty, null);
                     return;
                 }
             }
             originalCommand.ExecuteBatch(arguments);
         }
 
-        /// <summary>
-        /// The same four outputs as above under other names: bus1 is the bus and the rest are the
-        /// sub-device levels.
-        /// </summary>
         public override bool GetEnabled(_3S.CoDeSys.Core.Commands.ICommand originalCommand)
         {
-            IDeviceObject bus1, bus2, stacker, connector;
+            IDeviceObject systemBusDevice, moduleDevice, subBusDevice, subBusSubDevice;
             if (null != APEnvironment.Engine.Projects.PrimaryProject && 
                 null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
                 APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
                 ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle,
-                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out bus1, out bus2, out stacker, out connector))
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out systemBusDevice, out moduleDevice, out subBusDevice, out subBusSubDevice))
             {
                 // On the bus node all three are null, so it is enabled; on any sub-device it is
                 // disabled, and the original's state is not consulted.
-                return ((null == bus2) && (null == stacker) && (null == connector));
+                return ((null == moduleDevice) && (null == subBusDevice) && (null == subBusSubDevice));
             }
             return originalCommand.Enabled;
         }
 
         public override bool IsVisible(bool bContextMenu, _3S.CoDeSys.Core.Commands.ICommand originalCommand)
         {
-            IDeviceObject bus1, bus2, stacker, connector;
+            IDeviceObject systemBusDevice, moduleDevice, subBusDevice, subBusSubDevice;
             if (null != APEnvironment.Engine.Projects.PrimaryProject &&
                 null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
                 APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
                 ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle,
-                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out bus1, out bus2, out stacker, out connector))
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out systemBusDevice, out moduleDevice, out subBusDevice, out subBusSubDevice))
             {
                 // Shown only on the bus node itself and hidden on its sub-devices.
-                return ((null == bus2) && (null == stacker) && (null == connector));
+                return ((null == moduleDevice) && (null == subBusDevice) && (null == subBusSubDevice));
             }
             return originalCommand.IsVisible(bContextMenu);
         }

@@ -33,14 +33,14 @@ namespace Galvitec.DeviceManager
 
         public string[] CreateBatchArguments(bool bInvokedByContextMenu, IStandardCommand originalCommand)
         {
-            IDeviceObject deviceObject, box, terminal, dataPoint;
+            IDeviceObject systemBusDevice, moduleDevice, subBusDevice, subBusSubDevice;
             // The check needs a primary project and exactly one selected node. With no project, a
             // null selection or several nodes, the original command behaves as usual.
             if (null != APEnvironment.Engine.Projects.PrimaryProject &&
                 null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
                 APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
                 ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle,
-                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out deviceObject, out box, out terminal, out dataPoint))
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out systemBusDevice, out moduleDevice, out subBusDevice, out subBusSubDevice))
             {
                 // An empty argument list marks a call made on a bus node, and nothing is built for
                 // it.
@@ -62,14 +62,14 @@ namespace Galvitec.DeviceManager
         /// </summary>
         public void ExecuteBatch(string[] arguments, ICommand originalCommand)
         {
-            IDeviceObject deviceObject, box, terminal, dataPoint;
+            IDeviceObject systemBusDevice, moduleDevice, subBusDevice, subBusSubDevice;
             // The branch is empty on purpose: on a bus node or sub-device, adding a folder does
             // nothing.
             if (null != APEnvironment.Engine.Projects.PrimaryProject &&
                 null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
                 APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
                 ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle,
-                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out deviceObject, out box, out terminal, out dataPoint))
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out systemBusDevice, out moduleDevice, out subBusDevice, out subBusSubDevice))
             {
             }
             else
@@ -99,12 +99,12 @@ namespace Galvitec.DeviceManager
         /// </summary>
         public bool GetEnabled(ICommand originalCommand)
         {
-            IDeviceObject deviceObject, box, terminal, dataPoint;
+            IDeviceObject systemBusDevice, moduleDevice, subBusDevice, subBusSubDevice;
             if (null != APEnvironment.Engine.Projects.PrimaryProject &&
                 null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
                 APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
                 ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle,
-                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out deviceObject, out box, out terminal, out dataPoint))
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out systemBusDevice, out moduleDevice, out subBusDevice, out subBusSubDevice))
             {
                 return false;
             }
@@ -137,12 +137,12 @@ namespace Galvitec.DeviceManager
         /// </summary>
         public bool IsVisible(bool bContextMenu, ICommand originalCommand)
         {
-            IDeviceObject deviceObject, box, terminal, dataPoint;
+            IDeviceObject systemBusDevice, moduleDevice, subBusDevice, subBusSubDevice;
             if (null != APEnvironment.Engine.Projects.PrimaryProject &&
                 null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
                 APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
                 ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle,
-                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out deviceObject, out box, out terminal, out dataPoint))
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out systemBusDevice, out moduleDevice, out subBusDevice, out subBusSubDevice))
             {
                 return false;
             }

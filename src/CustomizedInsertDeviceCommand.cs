@@ -26,16 +26,16 @@ namespace Galvitec.DeviceManager
 
         public override string[] CreateBatchArguments(bool bInvokedByContextMenu, _3S.CoDeSys.Core.Commands.IStandardCommand originalCommand)
         {
-            IDeviceObject projectBus, deviceObject, box, terminal;
+            IDeviceObject systemBusDevice, moduleDevice, subBusDevice, subBusSubDevice;
             if (null != APEnvironment.Engine.Projects.PrimaryProject &&
                 null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
                 APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
                 ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle,
-                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out projectBus, out deviceObject, out box, out terminal))
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out systemBusDevice, out moduleDevice, out subBusDevice, out subBusSubDevice))
             {
                 // Opposite of the add-device test: empty arguments when any sub-device output is
                 // set.
-                if (null != deviceObject || null != box || null != terminal)
+                if (null != moduleDevice || null != subBusDevice || null != subBusSubDevice)
                 {
                     return new string[0];
                 }
@@ -50,16 +50,16 @@ namespace Galvitec.DeviceManager
 
         public override void ExecuteBatch(string[] arguments, _3S.CoDeSys.Core.Commands.ICommand originalCommand)
         {
-            IDeviceObject projectBus, deviceObject, box, terminal;
+            IDeviceObject systemBusDevice, moduleDevice, subBusDevice, subBusSubDevice;
             if (null != APEnvironment.Engine.Projects.PrimaryProject &&
                 null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
                 APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
                 ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle,
-                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out projectBus, out deviceObject, out box, out terminal))
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out systemBusDevice, out moduleDevice, out subBusDevice, out subBusSubDevice))
             {
                 // Returns without running the command when the selection is a sub-device, whatever
                 // the arguments contain.
-                if (null != deviceObject || null != box || null != terminal)
+                if (null != moduleDevice || null != subBusDevice || null != subBusSubDevice)
                 {
                     return;
                 }
@@ -69,15 +69,15 @@ namespace Galvitec.DeviceManager
 
         public override bool GetEnabled(_3S.CoDeSys.Core.Commands.ICommand originalCommand)
         {
-            IDeviceObject bus1, bus2, stacker, connector;
+            IDeviceObject systemBusDevice, moduleDevice, subBusDevice, subBusSubDevice;
             if (null != APEnvironment.Engine.Projects.PrimaryProject &&
                 null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
                 APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
                 ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle,
-                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out bus1, out bus2, out stacker, out connector))
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out systemBusDevice, out moduleDevice, out subBusDevice, out subBusSubDevice))
             {
                 // On the bus node all three are null, so control reaches the original's state.
-                if (null != bus2 || null != stacker || null != connector)
+                if (null != moduleDevice || null != subBusDevice || null != subBusSubDevice)
                 {
                     return false;
                 }
@@ -87,14 +87,14 @@ namespace Galvitec.DeviceManager
 
         public override bool IsVisible(bool bContextMenu, _3S.CoDeSys.Core.Commands.ICommand originalCommand)
         {
-            IDeviceObject bus1, bus2, stacker, connector;
+            IDeviceObject systemBusDevice, moduleDevice, subBusDevice, subBusSubDevice;
             if (null != APEnvironment.Engine.Projects.PrimaryProject &&
                 null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
                 APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
                 ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle,
-                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out bus1, out bus2, out stacker, out connector))
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out systemBusDevice, out moduleDevice, out subBusDevice, out subBusSubDevice))
             {
-                if (null != bus2 || null != stacker || null != connector)
+                if (null != moduleDevice || null != subBusDevice || null != subBusSubDevice)
                 {
                     return false;
                 }

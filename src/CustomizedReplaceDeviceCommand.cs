@@ -26,16 +26,16 @@ namespace Galvitec.DeviceManager
 
         public override string[] CreateBatchArguments(bool bInvokedByContextMenu, _3S.CoDeSys.Core.Commands.IStandardCommand originalCommand)
         {
-            IDeviceObject projectBus, deviceObject, box, terminal;
+            IDeviceObject systemBusDevice, moduleDevice, subBusDevice, subBusSubDevice;
             if (null != APEnvironment.Engine.Projects.PrimaryProject &&
                 null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
                 APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
                 ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle,
-                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out projectBus, out deviceObject, out box, out terminal))
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out systemBusDevice, out moduleDevice, out subBusDevice, out subBusSubDevice))
             {
                 // When any of the three sub-device outputs is non-null the node lies below the
                 // bus; it gets no arguments.
-                if (null != deviceObject || null != box || null != terminal)
+                if (null != moduleDevice || null != subBusDevice || null != subBusSubDevice)
                 {
                     return new string[0];
                 }
@@ -50,16 +50,16 @@ namespace Galvitec.DeviceManager
 
         public override void ExecuteBatch(string[] arguments, _3S.CoDeSys.Core.Commands.ICommand originalCommand)
         {
-            IDeviceObject projectBus, deviceObject, box, terminal;
+            IDeviceObject systemBusDevice, moduleDevice, subBusDevice, subBusSubDevice;
             if (null != APEnvironment.Engine.Projects.PrimaryProject &&
                 null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
                 APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
                 ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle,
-                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out projectBus, out deviceObject, out box, out terminal))
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out systemBusDevice, out moduleDevice, out subBusDevice, out subBusSubDevice))
             {
                 // Checks the selection again at run time, so a sub-device selected after the
                 // arguments were built still blocks the call.
-                if (null != deviceObject || null != box || null != terminal)
+                if (null != moduleDevice || null != subBusDevice || null != subBusSubDevice)
                 {
                     return;
                 }
@@ -70,16 +70,16 @@ namespace Galvitec.DeviceManager
 
         public override bool GetEnabled(_3S.CoDeSys.Core.Commands.ICommand originalCommand)
         {
-            IDeviceObject projectBus, deviceObject, box, terminal;
+            IDeviceObject systemBusDevice, moduleDevice, subBusDevice, subBusSubDevice;
             if (null != APEnvironment.Engine.Projects.PrimaryProject &&
                 null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
                 APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
                 ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle,
-                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out projectBus, out deviceObject, out box, out terminal))
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out systemBusDevice, out moduleDevice, out subBusDevice, out subBusSubDevice))
             {
                 // Unlike the base, which disables the bus node too, this override disables only
                 // sub-devices.
-                if (null != deviceObject || null != box || null != terminal)
+                if (null != moduleDevice || null != subBusDevice || null != subBusSubDevice)
                 {
                     return false;
                 }
@@ -93,14 +93,14 @@ namespace Galvitec.DeviceManager
         /// </summary>
         public override bool IsVisible(bool bContextMenu, _3S.CoDeSys.Core.Commands.ICommand originalCommand)
         {
-            IDeviceObject projectBus, deviceObject, box, terminal;
+            IDeviceObject systemBusDevice, moduleDevice, subBusDevice, subBusSubDevice;
             if (null != APEnvironment.Engine.Projects.PrimaryProject &&
                 null != APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes &&
                 APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes.Length == 1 &&
                 ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ProjectHandle,
-                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out projectBus, out deviceObject, out box, out terminal))
+                APEnvironment.Engine.Projects.PrimaryProject.SelectedSVNodes[0].ObjectGuid, out systemBusDevice, out moduleDevice, out subBusDevice, out subBusSubDevice))
             {
-                if (null != deviceObject || null != box || null != terminal)
+                if (null != moduleDevice || null != subBusDevice || null != subBusSubDevice)
                 {
                     return false;
                 }

@@ -210,7 +210,7 @@ namespace Galvitec.DeviceManager
                 objAddingEventArgs2.PastedObject.ParentSVNodeGuid != Guid.Empty &&
                 ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(
                 e.ProjectHandle, objAddingEventArgs2.PastedObject.ParentSVNodeGuid,
-                out IDeviceObject systemBusDevice1, out IDeviceObject moduleDevice1, out IDeviceObject subBusDevice1, out IDeviceObject subBusSubDevice1)
+                out _, out _, out _, out _)
                 )
             {
                 objAddingEventArgs2.Cancel(new SilentOperationCancelledException(new DeviceManagerException("")));
@@ -219,7 +219,7 @@ namespace Galvitec.DeviceManager
 
             if (!ObjectsHelper.IsDeviceManagerSystemBusOrSubDevice(
                 e.Object, e.ProjectHandle, e.ParentObjectGuid,
-                out IDeviceObject systemBusDevice2, out IDeviceObject moduleDevice2, out IDeviceObject subBusDevice2, out IDeviceObject subBusSubDevice2)
+                out IDeviceObject systemBusDevice, out IDeviceObject moduleDevice, out IDeviceObject subBusDevice, out IDeviceObject subBusSubDevice)
                 )
             {
                 return;
@@ -236,21 +236,21 @@ namespace Galvitec.DeviceManager
 
             // Exactly one branch runs; the order module, sub bus, sub bus sub device, then system
             // bus decides which handler wins when more than one out value is set.
-            if (moduleDevice2 != null)
+            if (moduleDevice != null)
             {
-                DeviceManagerHelper.HandleModuleDeviceAdding(systemBusDevice2, moduleDevice2, objAddingEventArgs2, _pastingObjects);
+                DeviceManagerHelper.HandleModuleDeviceAdding(systemBusDevice, moduleDevice, objAddingEventArgs2, _pastingObjects);
             }
-            else if (subBusDevice2 != null)
+            else if (subBusDevice != null)
             {
-                DeviceManagerHelper.HandleSubBusDeviceAdding(systemBusDevice2, subBusDevice2, objAddingEventArgs2, _pastingObjects);
+                DeviceManagerHelper.HandleSubBusDeviceAdding(systemBusDevice, subBusDevice, objAddingEventArgs2, _pastingObjects);
             }
-            else if (subBusSubDevice2 != null)
+            else if (subBusSubDevice != null)
             {
-                DeviceManagerHelper.HandleSubBusSubDeviceAdding(systemBusDevice2, subBusSubDevice2, objAddingEventArgs2, _pastingObjects);
+                DeviceManagerHelper.HandleSubBusSubDeviceAdding(systemBusDevice, subBusSubDevice, objAddingEventArgs2, _pastingObjects);
             }
             else
             {
-                DeviceManagerHelper.HandleSystemBusDeviceAdding(systemBusDevice2, objAddingEventArgs2, _pastingObjects);
+                DeviceManagerHelper.HandleSystemBusDeviceAdding(systemBusDevice, objAddingEventArgs2, _pastingObjects);
             }
         }
 
@@ -322,7 +322,7 @@ namespace Galvitec.DeviceManager
             }
 
             if (!ObjectsHelper.IsDeviceManagerSubDevice(e.ProjectHandle, e.ObjectGuid,
-                out IDeviceObject subBusDevice, out IDeviceObject subBusSubDevice, out IDeviceObject systemBusDevice, out IDeviceObject moduleDevice)
+                out IDeviceObject systemBusDevice, out IDeviceObject moduleDevice, out IDeviceObject subBusDevice, out IDeviceObject subBusSubDevice)
                 )
             {
                 return;
@@ -346,7 +346,7 @@ namespace Galvitec.DeviceManager
             }
 
             if (!ObjectsHelper.IsDeviceManagerSubDevice(e.ProjectHandle, e.ObjectGuid,
-                out IDeviceObject selectedDevice, out IDeviceObject parentDevice, out IDeviceObject subBusDevice, out IDeviceObject subBusSubDevice)
+                out IDeviceObject systemBusDevice, out IDeviceObject moduleDevice, out IDeviceObject subBusDevice, out IDeviceObject subBusSubDevice)
                 )
             {
                 return;
@@ -361,11 +361,11 @@ namespace Galvitec.DeviceManager
 
             if (subBusDevice != null)
             {
-                DeviceManagerHelper.HandleSubBusDeviceRemoving(selectedDevice, e, _removingObjects);
+                DeviceManagerHelper.HandleSubBusDeviceRemoving(systemBusDevice, e, _removingObjects);
             }
             else
             {
-                DeviceManagerHelper.HandleSubBusSubDeviceRemoving(selectedDevice, subBusSubDevice, e, _removingObjects);
+                DeviceManagerHelper.HandleSubBusSubDeviceRemoving(systemBusDevice, subBusSubDevice, e, _removingObjects);
             }
         }
 
@@ -410,7 +410,7 @@ namespace Galvitec.DeviceManager
                 return;
             }
             if (!ObjectsHelper.IsDeviceManagerSubDevice(e.ProjectHandle, e.ObjectGuid,
-                out IDeviceObject moduleDevice, out IDeviceObject subBusDevice, out IDeviceObject systemBusDevice, out IDeviceObject moduleDevice1))
+                out IDeviceObject systemBusDevice, out IDeviceObject moduleDevice, out IDeviceObject subBusDevice, out IDeviceObject subBusSubDevice))
             {
                 return;
             }
@@ -424,8 +424,8 @@ namespace Galvitec.DeviceManager
                 return;
             }
 
-            // Sub bus devices may be renamed freely once the online check passes.
-            if (subBusDevice != null)
+            // Modules may be renamed freely once the online check passes.
+            if (moduleDevice != null)
             {
                 return;
             }
@@ -433,8 +433,8 @@ namespace Galvitec.DeviceManager
             // Any other sub device may only be renamed while the configurator itself is updating
             // the device tree; renames by the user are cancelled silently. Calling GetWebView2
             // here creates the browser if it is missing.
-            if (!APEnvironment.DevicesChangeHandler.GetWebView2(moduleDevice.MetaObject.ProjectHandle,
-                moduleDevice.MetaObject.ObjectGuid).InUpdateDevicesInDeviceTree)
+            if (!APEnvironment.DevicesChangeHandler.GetWebView2(systemBusDevice.MetaObject.ProjectHandle,
+                systemBusDevice.MetaObject.ObjectGuid).InUpdateDevicesInDeviceTree)
             {
                 e.Cancel(new SilentOperationCancelledException(new DeviceManagerException("")));
             }
@@ -448,18 +448,18 @@ namespace Galvitec.DeviceManager
             }
 
             if (!ObjectsHelper.IsDeviceManagerSubDevice(e.ProjectHandle, e.ObjectGuid,
-                out IDeviceObject moduleDevice, out IDeviceObject subBusDevice, out IDeviceObject systemBusDevice, out IDeviceObject moduleDevice1))
+                out IDeviceObject systemBusDevice, out IDeviceObject moduleDevice, out IDeviceObject subBusDevice, out IDeviceObject subBusSubDevice))
             {
                 return;
             }
 
-            // Renames are only passed on when the sub bus out value is set.
-            if (subBusDevice == null)
+            // Only module renames are passed on.
+            if (moduleDevice == null)
             {
                 return;
             }
 
-            DeviceManagerHelper.HandleModuleDeviceRenamed(moduleDevice, subBusDevice, e.OldName);
+            DeviceManagerHelper.HandleModuleDeviceRenamed(systemBusDevice, moduleDevice, e.OldName);
         }
 
         private void OnSVNodesDragDropInterception(object sender, SVNodesDragDropEventArgs e)
