@@ -316,12 +316,12 @@ namespace Galvitec.DeviceManager
 
 			string name, id, pasteBeforeDeviceName, setupEntry;
 
-			if (!ModuleDataHelper.GetIdAndNameAndSetupEntry(moduleDevice, out setupEntry, out name, out id))
+			if (!ModuleDataHelper.GetIdAndNameAndSetupEntry(moduleDevice, out id, out name, out setupEntry))
 			{
 				return;
 			}
 
-			if (string.IsNullOrWhiteSpace(id))
+			if (string.IsNullOrWhiteSpace(setupEntry))
 			{
 				return;
 			}
@@ -336,7 +336,7 @@ namespace Galvitec.DeviceManager
 			}
 
 			DeviceManagerWebView2Wrapper managerWrapper = APEnvironment.DevicesChangeHandler.GetWebView2(systemBusDevice.MetaObject.ProjectHandle, systemBusDevice.MetaObject.ObjectGuid);
-			managerWrapper.MoveSystemBusModule(name, id, pasteBeforeDeviceName);
+			managerWrapper.MoveSystemBusModule(name, setupEntry, pasteBeforeDeviceName);
 		}
 
 		/// <summary>
@@ -618,7 +618,7 @@ namespace Galvitec.DeviceManager
 
 						if (iMetaObject.Object is IDeviceObject newParentDevice)
 						{
-							ModuleDataHelper.GetIdAndName(e.ProjectHandle, iMetaObject.ObjectGuid, out var newParentModuleName, out var newParentId);
+							ModuleDataHelper.GetIdAndName(e.ProjectHandle, iMetaObject.ObjectGuid, out var newParentId, out var newParentModuleName);
 
 							LList<IDeviceObject> newObjects = new LList<IDeviceObject> { subBusSubDevice };
 							IDeviceManagerEditorPage managerConnectorPage = null;
@@ -633,12 +633,12 @@ namespace Galvitec.DeviceManager
 
 							if (managerConnectorPage != null)
 							{
-								managerConnectorPage.PasteSystemBusModule(subBusPortsDropObjectSetupEntry, newParentId);
+								managerConnectorPage.PasteSystemBusModule(subBusPortsDropObjectSetupEntry, newParentModuleName);
 
 								return;
 							}
 
-							managerWrapper.PasteSystemBusModule(subBusPortsDropObjectSetupEntry, newParentId, newObjects);
+							managerWrapper.PasteSystemBusModule(subBusPortsDropObjectSetupEntry, newParentModuleName, newObjects);
 						}
 					}
 				}
@@ -751,7 +751,7 @@ namespace Galvitec.DeviceManager
 							// same compound action.
 							if (e2.Index == index)
 							{
-								ModuleDataHelper.GetIdAndName(e2.ProjectHandle, childGuid, out var moduleName, out pasteBeforeDeviceName);
+								ModuleDataHelper.GetIdAndName(e2.ProjectHandle, childGuid, out _, out pasteBeforeDeviceName);
 
 								break;
 							}

@@ -91,11 +91,9 @@ namespace Galvitec.DeviceManager
             }
             string id;
             string name;
-            // The out arguments are passed in the opposite order to GetDeviceIdForShow, so the
-            // value returned here is the one GetIdAndName gives back as its name output.
-            if (ModuleDataHelper.GetIdAndName(device, out name, out id))
+            if (ModuleDataHelper.GetIdAndName(device, out id, out name))
             {
-                return id;
+                return name;
             }
             return string.Empty;
         }

@@ -62,8 +62,8 @@ namespace Galvitec.DeviceManager
             }
             // The returned tuple holds the ancestor's guid, id, name and setup entry, the same
             // shape as the list entries.
-            ModuleDataHelper.GetIdAndNameAndSetupEntry(iSubBusSubDevice, out string id, out string name, out string mandatoryArea);
-            Tuple<Guid, string, string, string> parent = new Tuple<Guid, string, string, string>(moDevice.ObjectGuid, id, name, mandatoryArea);
+            ModuleDataHelper.GetIdAndNameAndSetupEntry(iSubBusSubDevice, out string id, out string name, out string setupEntry);
+            Tuple<Guid, string, string, string> parent = new Tuple<Guid, string, string, string>(moDevice.ObjectGuid, id, name, setupEntry);
             // The out list is only assigned after the climb, so it reflects the subtree of the
             // found ancestor and not that of the starting object. The ancestor itself comes first.
             allSubBusSubDeviceGuids = new LList<Tuple<Guid, string, string, string>>();
@@ -100,11 +100,11 @@ namespace Galvitec.DeviceManager
             foreach (Guid childGuid in moDevice.SubObjectGuids)
             {
                 int index = co.GetChildIndex(childGuid);
-                ModuleDataHelper.GetIdAndNameAndSetupEntry(moDevice.ProjectHandle, childGuid, out string id, out string name, out string mandatoryArea);
+                ModuleDataHelper.GetIdAndNameAndSetupEntry(moDevice.ProjectHandle, childGuid, out string id, out string name, out string setupEntry);
                 // Each slot pairs the child itself with its full descendant list, gathered
                 // recursively before the parent list is built.
                 childTuples[index] = new Tuple<Tuple<Guid, string, string, string>, LList<Tuple<Guid, string, string, string>>>(
-                    new Tuple<Guid, string, string, string>(childGuid, id, name, mandatoryArea),
+                    new Tuple<Guid, string, string, string>(childGuid, id, name, setupEntry),
                     GetAllSubBusSubModules(moDevice.ProjectHandle, childGuid));
             }
             // Flattens depth-first in pre-order. For children A(with A1, A2) and B, the result is
