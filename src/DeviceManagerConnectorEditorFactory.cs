@@ -20,7 +20,7 @@ namespace Galvitec.DeviceManager
         {
             // Matches only parent connectors on IoModuleInterface of devices whose id starts with
             // "16C1" and whose type is 0xF001; 1000 wins over lower-scored factories, -1 declines.
-            if(deviceObject.DeviceIdentification.Id.Trim().StartsWith("16C1") && deviceObject.DeviceIdentification.Type == 0xF001 && connector.ConnectorRole == ConnectorRole.Parent && connector.Interface=="IoModuleInterface")
+            if(deviceObject.DeviceIdentification.Id.Trim().StartsWith(Constants.VENDORID_TELSAREL) && deviceObject.DeviceIdentification.Type == Constants.SYSTEMBUS_TYPE && connector.ConnectorRole == ConnectorRole.Parent && connector.Interface=="IoModuleInterface")
             {
                 return 1000;
             }

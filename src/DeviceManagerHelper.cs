@@ -465,7 +465,7 @@ namespace Galvitec.DeviceManager
 			}
 
 			// Handle adding of an IO-Link master module
-			if (isSubBusDevice && subBusDevice.DeviceIdentification.Type == 61443)
+			if (isSubBusDevice && subBusDevice.DeviceIdentification.Type == Constants.IOSUBBUS_TYPE)
 			{
 				HandleIoLinkMasterDeviceAdding(systemBusDevice, e2, pastingObjects, setupEntry);
 			}
@@ -554,7 +554,7 @@ namespace Galvitec.DeviceManager
 			}
 
 			// Handle adding of an IO-Link port module
-			if (isSubBusSubDevice && !string.IsNullOrWhiteSpace(setupEntry) && subBusSubDevice.DeviceIdentification.Type == 61444)
+			if (isSubBusSubDevice && !string.IsNullOrWhiteSpace(setupEntry) && subBusSubDevice.DeviceIdentification.Type == Constants.IOSUBBUSPORT_TYPE)
 			{
 				HandleIoLinkPortDeviceAdding(systemBusDevice, e2, pastingObjects, setupEntry);
 			}
@@ -604,7 +604,7 @@ namespace Galvitec.DeviceManager
 			// through the device manager instead.
 			e.Cancel(new SilentOperationCancelledException(new DeviceManagerException("")));
 
-			if (subBusSubDevice.DeviceIdentification.Type == 61444)
+			if (subBusSubDevice.DeviceIdentification.Type == Constants.IOSUBBUSPORT_TYPE)
 			{
 				HandleIoLinkPortDeviceRemoving(systemBusDevice, subBusSubDevice);
 

@@ -803,7 +803,7 @@ namespace Galvitec.DeviceManager
                         moduleInstanceName = info2.DefaultInstanceName;
                     }
                 }
-                else if (moduleType == 61442)
+                else if (moduleType == Constants.MODULE_TYPE)
                 {
                     // Template device
                     //
@@ -852,7 +852,7 @@ namespace Galvitec.DeviceManager
 
                 // Create IoChannels
                 //
-                if (moduleType == 61444)
+                if (moduleType == Constants.IOSUBBUSPORT_TYPE)
                 {
                     IoChannelsHelper.UpdateIoChannels(projectHandle, objectGuid, null, deviceManagerDevice.IoChannels);
                 }

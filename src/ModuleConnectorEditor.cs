@@ -15,10 +15,6 @@ namespace Galvitec.DeviceManager
     [TypeGuid("{89A15045-FCB5-44DB-B894-AD8271F1F53E}")]
     public class ModuleConnectorEditorFactory : IConnectorEditorFactory
     {
-        private const int DeviceTypePortSerial = 0xF002;
-        private const int DeviceTypePortEthernet = 0xF003;
-        private const int DeviceTypePortCan = 0xF004;
-
         public IConnectorEditor Create(IDeviceObject deviceObject, IConnector connector, HideParameterDelegate paramFilter)
         {
             // The device, connector and filter arguments are not used; each call makes a new
@@ -27,7 +23,7 @@ namespace Galvitec.DeviceManager
         }
         /// <summary>
         /// Returns 1000 only when all four checks pass: the device ID prefix or exact ID, one of
-        /// the three port types, the child role and one of the three interfaces; otherwise it
+        /// the three module types, the child role and one of the three interfaces; otherwise it
         /// returns -1.
         /// </summary>
         public int GetMatch(IDeviceObject deviceObject, IConnector connector)
@@ -35,10 +31,10 @@ namespace Galvitec.DeviceManager
     
             // The ID is trimmed before both comparisons, so surrounding spaces never prevent a
             // match.
-            if(deviceObject.DeviceIdentification.Id.Trim().StartsWith("16C1") || deviceObject.DeviceIdentification.Id.Trim() == "0000 FFFF")
-                if (deviceObject.DeviceIdentification.Type == DeviceTypePortSerial ||
-                    deviceObject.DeviceIdentification.Type == DeviceTypePortEthernet ||
-                    deviceObject.DeviceIdentification.Type == DeviceTypePortCan)
+            if(deviceObject.DeviceIdentification.Id.Trim().StartsWith(Constants.VENDORID_TELSAREL) || deviceObject.DeviceIdentification.Id.Trim() == "0000 FFFF")
+                if (deviceObject.DeviceIdentification.Type == Constants.MODULE_TYPE ||
+                    deviceObject.DeviceIdentification.Type == Constants.IOSUBBUS_TYPE ||
+                    deviceObject.DeviceIdentification.Type == Constants.IOSUBBUSPORT_TYPE)
                     if (connector.ConnectorRole == ConnectorRole.Child)
                         if (connector.Interface == "IoModuleInterface" || connector.Interface == "SlioSubBusInterface" || connector.Interface == "IoLinkPortInterface" )
                             return 1000;

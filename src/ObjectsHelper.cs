@@ -192,7 +192,7 @@ namespace Galvitec.DeviceManager
                 return false;
             }
             // ToUpperInvariant makes the id comparison independent of culture and case.
-            if ((device.DeviceIdentification.Type == 0xF001) && (device.DeviceIdentification.Id.ToUpperInvariant() == "16C1 0100"))
+            if ((device.DeviceIdentification.Type == Constants.SYSTEMBUS_TYPE) && (device.DeviceIdentification.Id.ToUpperInvariant() == Constants.SYSTEMBUS_ID))
             {
                 systemBusDevice = device;
                 return true;
@@ -219,7 +219,7 @@ namespace Galvitec.DeviceManager
             {
                 return false;
             }
-            if ((device.DeviceIdentification.Type == 0xF001) && (device.DeviceIdentification.Id.ToUpperInvariant() == "16C1 0100"))
+            if ((device.DeviceIdentification.Type == Constants.SYSTEMBUS_TYPE) && (device.DeviceIdentification.Id.ToUpperInvariant() == Constants.SYSTEMBUS_ID))
             {
                 systemBusDevice = device;
                 return true;
@@ -254,7 +254,7 @@ namespace Galvitec.DeviceManager
             }
             // Filters by type before the parent walk, so unrelated devices never trigger the
             // climb.
-            if ((device.DeviceIdentification.Type != 0xF002) && (device.DeviceIdentification.Type != 0xF003) && (device.DeviceIdentification.Type != 0xF004))
+            if ((device.DeviceIdentification.Type != Constants.MODULE_TYPE) && (device.DeviceIdentification.Type != Constants.IOSUBBUS_TYPE) && (device.DeviceIdentification.Type != Constants.IOSUBBUSPORT_TYPE))
             {
                 return false;
             }
@@ -264,15 +264,15 @@ namespace Galvitec.DeviceManager
             if (systemBusDevice2 != null)
             {
                 systemBusDevice = systemBusDevice2;
-                if (device.DeviceIdentification.Type == 0xF002)
+                if (device.DeviceIdentification.Type == Constants.MODULE_TYPE)
                 {
                     moduleDevice = device;
                 }
-                else if (device.DeviceIdentification.Type == 0xF003)
+                else if (device.DeviceIdentification.Type == Constants.IOSUBBUS_TYPE)
                 {
                     subBusDevice = device;
                 }
-                else if (device.DeviceIdentification.Type == 0xF004)
+                else if (device.DeviceIdentification.Type == Constants.IOSUBBUSPORT_TYPE)
                 {
                     subBusSubDevice = device;
                 }
@@ -312,7 +312,7 @@ namespace Galvitec.DeviceManager
             {
                 return false;
             }
-            if ((device.DeviceIdentification.Type != 0xF002) && (device.DeviceIdentification.Type != 0xF003) && (device.DeviceIdentification.Type != 0xF004))
+            if ((device.DeviceIdentification.Type != Constants.MODULE_TYPE) && (device.DeviceIdentification.Type != Constants.IOSUBBUS_TYPE) && (device.DeviceIdentification.Type != Constants.IOSUBBUSPORT_TYPE))
             {
                 return false;
             }
@@ -320,15 +320,15 @@ namespace Galvitec.DeviceManager
             if (systemBusDevice2 != null)
             {
                 systemBusDevice = systemBusDevice2;
-                if (device.DeviceIdentification.Type == 0xF002)
+                if (device.DeviceIdentification.Type == Constants.MODULE_TYPE)
                 {
                     moduleDevice = device;
                 }
-                else if (device.DeviceIdentification.Type == 0xF003)
+                else if (device.DeviceIdentification.Type == Constants.IOSUBBUS_TYPE)
                 {
                     subBusDevice = device;
                 }
-                else if (device.DeviceIdentification.Type == 0xF004)
+                else if (device.DeviceIdentification.Type == Constants.IOSUBBUSPORT_TYPE)
                 {
                     subBusSubDevice = device;
                 }
@@ -348,7 +348,7 @@ namespace Galvitec.DeviceManager
             //
             if (obj is IDeviceObject device)
             {
-                if (device.DeviceIdentification.Type == 0xF002)
+                if (device.DeviceIdentification.Type == Constants.MODULE_TYPE)
                 {
                     moduleDevice = device;
                     return true;
@@ -375,12 +375,12 @@ namespace Galvitec.DeviceManager
                 return false;
             }
             // The system bus is accepted on its own identification, with no parent check.
-            if ((device.DeviceIdentification.Type == 0xF001) && (device.DeviceIdentification.Id.ToUpperInvariant() == "16C1 0100"))
+            if ((device.DeviceIdentification.Type == Constants.SYSTEMBUS_TYPE) && (device.DeviceIdentification.Id.ToUpperInvariant() == Constants.SYSTEMBUS_ID))
             {
                 systemBusDevice = device;
                 return true;
             }
-            if ((device.DeviceIdentification.Type != 0xF002) && (device.DeviceIdentification.Type != 0xF003) && (device.DeviceIdentification.Type != 0xF004))
+            if ((device.DeviceIdentification.Type != Constants.MODULE_TYPE) && (device.DeviceIdentification.Type != Constants.IOSUBBUS_TYPE) && (device.DeviceIdentification.Type != Constants.IOSUBBUSPORT_TYPE))
             {
                 return false;
             }
@@ -389,15 +389,15 @@ namespace Galvitec.DeviceManager
             if (systemBusDevice2 != null)
             {
                 systemBusDevice = systemBusDevice2;
-                if (device.DeviceIdentification.Type == 0xF002)
+                if (device.DeviceIdentification.Type == Constants.MODULE_TYPE)
                 {
                     moduleDevice = device;
                 }
-                else if (device.DeviceIdentification.Type == 0xF003)
+                else if (device.DeviceIdentification.Type == Constants.IOSUBBUS_TYPE)
                 {
                     subBusDevice = device;
                 }
-                else if (device.DeviceIdentification.Type == 0xF004)
+                else if (device.DeviceIdentification.Type == Constants.IOSUBBUSPORT_TYPE)
                 {
                     subBusSubDevice = device;
                 }
@@ -437,12 +437,12 @@ namespace Galvitec.DeviceManager
             {
                 return false;
             }
-            if ((device.DeviceIdentification.Type == 0xF001) && (device.DeviceIdentification.Id.ToUpperInvariant() == "16C1 0100"))
+            if ((device.DeviceIdentification.Type == Constants.SYSTEMBUS_TYPE) && (device.DeviceIdentification.Id.ToUpperInvariant() == Constants.SYSTEMBUS_ID))
             {
                 systemBusDevice = device;
                 return true;
             }
-            if ((device.DeviceIdentification.Type != 0xF002) && (device.DeviceIdentification.Type != 0xF003) && (device.DeviceIdentification.Type != 0xF004))
+            if ((device.DeviceIdentification.Type != Constants.MODULE_TYPE) && (device.DeviceIdentification.Type != Constants.IOSUBBUS_TYPE) && (device.DeviceIdentification.Type != Constants.IOSUBBUSPORT_TYPE))
             {
                 return false;
             }
@@ -457,15 +457,15 @@ namespace Galvitec.DeviceManager
             if (systemBusDevice2 != null)
             {
                 systemBusDevice = systemBusDevice2;
-                if (device.DeviceIdentification.Type == 0xF002)
+                if (device.DeviceIdentification.Type == Constants.MODULE_TYPE)
                 {
                     moduleDevice = device;
                 }
-                else if (device.DeviceIdentification.Type == 0xF003)
+                else if (device.DeviceIdentification.Type == Constants.IOSUBBUS_TYPE)
                 {
                     subBusDevice = device;
                 }
-                else if (device.DeviceIdentification.Type == 0xF004)
+                else if (device.DeviceIdentification.Type == Constants.IOSUBBUSPORT_TYPE)
                 {
                     subBusSubDevice = device;
                 }
