@@ -858,7 +858,7 @@ namespace Galvitec.DeviceManager
                 // Falls back to the object's name when no module id/name is found.
                 if (!ModuleDataHelper.GetIdAndName(moduleDevice, out _, out string name))
                 {
-                    name = ((IObject)moduleDevice).MetaObject.Name;
+                    name = moduleDevice.MetaObject.Name;
                 }
 
                 string log = string.Empty;

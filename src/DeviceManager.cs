@@ -453,7 +453,7 @@ namespace Galvitec.DeviceManager
                 return;
             }
 
-            var webview2 = APEnvironment.DevicesChangeHandler.GetWebView2(((IObject)device).MetaObject.ProjectHandle, ((IObject)device).MetaObject.ObjectGuid);
+            var webview2 = APEnvironment.DevicesChangeHandler.GetWebView2(device.MetaObject.ProjectHandle, device.MetaObject.ObjectGuid);
             webview2.WriteProjectFile(null);
         }
     }
@@ -491,12 +491,12 @@ namespace Galvitec.DeviceManager
                 // The project file is placed in the same directory as the boot application path.
                 var gatewayProjectFile = Path.Combine(Path.GetDirectoryName(path), DeviceManagerProjectFileName);
 
-                var webview2 = APEnvironment.DevicesChangeHandler.GetWebView2(projectHandle, ((IObject)device).MetaObject.ObjectGuid);
+                var webview2 = APEnvironment.DevicesChangeHandler.GetWebView2(projectHandle, device.MetaObject.ObjectGuid);
                 webview2.WriteProjectFile(gatewayProjectFile);
             }
             catch (Exception ex)
             {
-                APEnvironment.MessageStorage.AddMessage(DeviceManagerMessageCategory.Instance, new DeviceManagerMessage(ex.Message, Severity.Error, projectHandle, ((IObject)device).MetaObject.ObjectGuid));
+                APEnvironment.MessageStorage.AddMessage(DeviceManagerMessageCategory.Instance, new DeviceManagerMessage(ex.Message, Severity.Error, projectHandle, device.MetaObject.ObjectGuid));
             }
         }
     }

@@ -157,11 +157,11 @@ namespace Galvitec.DeviceManager
                 // prefix keeps handle 1 from matching keys that start with handle 12. After
                 // removing the old project's entries the map is cleared anyway, so no browser for
                 // any other project survives a switch.
-                foreach (var vv in _webBrowsers.Where(x => x.Key.StartsWith(string.Format("{0} ", oldProject.Handle))).ToList())
+                foreach (var entry in _webBrowsers.Where(x => x.Key.StartsWith(string.Format("{0} ", oldProject.Handle))).ToList())
                 {
-                    vv.Value.WebBrowser.Dispose();
-                    vv.Value.DeleteTemporaryFiles();
-                    _webBrowsers.Remove(vv.Key);
+                    entry.Value.WebBrowser.Dispose();
+                    entry.Value.DeleteTemporaryFiles();
+                    _webBrowsers.Remove(entry.Key);
                 }
                 _webBrowsers.Clear();
             }

@@ -51,11 +51,9 @@ namespace Galvitec.DeviceManager
         {
             IMetaObjectStub hostStub = ObjectsHelper.GetHostStub(projectHandle, systemBusGuid);
 
-            var object1 = APEnvironment.ObjectMgr.GetObjectToRead(hostStub.ProjectHandle, hostStub.ObjectGuid);
-            var device = (IDeviceObject2)object1.Object;
+            var device = (IDeviceObject2)APEnvironment.ObjectMgr.GetObjectToRead(hostStub.ProjectHandle, hostStub.ObjectGuid).Object;
 
-            var object2 = APEnvironment.ObjectMgr.GetObjectToRead(projectHandle, systemBusGuid);
-            var systemBusDevice = (IDeviceObject) object2.Object;
+            var systemBusDevice = (IDeviceObject)APEnvironment.ObjectMgr.GetObjectToRead(projectHandle, systemBusGuid).Object;
 
             guidIoApp = Guid.Empty;
 
@@ -106,7 +104,7 @@ namespace Galvitec.DeviceManager
                 }
                 // Variables are numbered from 1 by position, so for three tasks the array reads
                 // "var tasks = [task1, task2, task3];".
-                taskConfiguration.Append(string.Format($"task{i + 1}"));
+                taskConfiguration.Append($"task{i + 1}");
             }
             taskConfiguration.Append("];");
 
@@ -133,8 +131,7 @@ namespace Galvitec.DeviceManager
         private static ITaskObject[] GetTasks(int projectHandle, Guid systemBusGuid)
         {
             IMetaObjectStub hostStub = ObjectsHelper.GetHostStub(projectHandle, systemBusGuid);
-            var object1 = APEnvironment.ObjectMgr.GetObjectToRead(hostStub.ProjectHandle, hostStub.ObjectGuid);
-            var device = (IDeviceObject2)object1.Object;
+            var device = (IDeviceObject2)APEnvironment.ObjectMgr.GetObjectToRead(hostStub.ProjectHandle, hostStub.ObjectGuid).Object;
 
             var driverInfo = device.DriverInfo as IDriverInfo2;
             if (driverInfo != null && driverInfo.IoApplication != Guid.Empty && APEnvironment.ObjectMgr.ExistsObject(projectHandle, driverInfo.IoApplication))
@@ -150,8 +147,7 @@ namespace Galvitec.DeviceManager
         public static Guid GetTask(int projectHandle, Guid systemBusGuid, string taskName)
         {
             IMetaObjectStub hostStub = ObjectsHelper.GetHostStub(projectHandle, systemBusGuid);
-            var object1 = APEnvironment.ObjectMgr.GetObjectToRead(hostStub.ProjectHandle, hostStub.ObjectGuid);
-            var device = (IDeviceObject2)object1.Object;
+            var device = (IDeviceObject2)APEnvironment.ObjectMgr.GetObjectToRead(hostStub.ProjectHandle, hostStub.ObjectGuid).Object;
             IMetaObjectStub ioApp = null;
             var driverInfo = device.DriverInfo as IDriverInfo2;
             if (driverInfo != null && driverInfo.IoApplication != Guid.Empty && APEnvironment.ObjectMgr.ExistsObject(projectHandle, driverInfo.IoApplication))
