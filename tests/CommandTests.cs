@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Galvitec.DeviceManager.Tests
 {
-    /// <summary>J11-J13: customized device commands, test dump commands, navigator icon; and the rules they rest on.</summary>
+    /// <summary>Customized device commands, test dump commands, navigator icon; and the rules they rest on.</summary>
     public class CommandTests
     {
         [Fact]

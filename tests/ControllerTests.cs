@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Galvitec.DeviceManager.Tests
 {
-    /// <summary>J7-J10: tasks and compile, system bus device update, project file on the controller and beside the boot application.</summary>
+    /// <summary>Tasks and compile, system bus device update, project file on the controller and beside the boot application.</summary>
     public class ControllerTests
     {
         private static string Tasks(int page = 0) => Standin.Tool("System_Bus", page)["tasks"].ToString(Newtonsoft.Json.Formatting.None);

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Galvitec.DeviceManager.Tests
 {
-    /// <summary>J1-J3: the overview page, the System Bus Details page and the module page.</summary>
+    /// <summary>The overview page, the System Bus Details page and the module page.</summary>
     public class PageTests
     {
         [Fact]

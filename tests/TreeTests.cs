@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Galvitec.DeviceManager.Tests
 {
-    /// <summary>J4-J6 and J14: tool and device tree in step, controller change, tool errors.</summary>
+    /// <summary>Tool and device tree in step, controller change, tool errors.</summary>
     public class TreeTests
     {
         private static string[] ToolDevices(int page = 0) => Standin.Tool("System_Bus", page)["devices"].Select(d => (string)d).ToArray();
