@@ -618,7 +618,7 @@ namespace Galvitec.DeviceManager
 
 						if (iMetaObject.Object is IDeviceObject newParentDevice)
 						{
-							ModuleDataHelper.GetIdAndName(e.ProjectHandle, iMetaObject.ObjectGuid, out var newParentId, out var newParentModuleName);
+							ModuleDataHelper.GetIdAndName(e.ProjectHandle, iMetaObject.ObjectGuid, out _, out var newParentModuleName);
 
 							LList<IDeviceObject> newObjects = new LList<IDeviceObject> { subBusSubDevice };
 							IDeviceManagerEditorPage managerConnectorPage = null;
